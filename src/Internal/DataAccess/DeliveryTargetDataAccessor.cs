@@ -250,11 +250,12 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                     mPersistenceHelper.ExecuteNonQuery(command);
                 }
+
+                transaction.Commit();
             }
 
-            // Both calls run after the block above has closed its connection. Each opens its own
-            // connection and updates the rows inserted above. The two UPDATEs only have rows to
-            // change if those inserts are already visible to the new connection.
+            // Both calls run after the block above has committed its inserts and closed its
+            // connection. Each opens its own connection and updates the rows inserted above.
             SetReporterSettings(applicationDescriptor.ApplicationId, applicationDescriptor.ReporterSettings);
             // A null UXSettings is written as a default descriptor; see SetUXSettings.
             SetUXSettings(applicationDescriptor.ApplicationId, applicationDescriptor.UXSettings);
@@ -443,6 +444,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                         mPersistenceHelper.ExecuteNonQuery(command);
                     }
                 }
+
+                transaction.Commit();
             }
 
             SetReporterSettings(applicationDescriptor.ApplicationId, applicationDescriptor.ReporterSettings);
@@ -507,6 +510,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                     mPersistenceHelper.ExecuteNonQuery(command);
                 }
+
+                transaction.Commit();
             }
         }
 
@@ -896,6 +901,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                 {
                     throw new ComponentNotRegisteredException(applicationId, componentId);
                 }
+
+                transaction.Commit();
             }
         }
         #endregion
@@ -960,6 +967,47 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
             }
 
             return lastServerCheck;
+        }
+
+        /// <summary>
+        /// Sets the date of the last server check for an installed application.
+        /// </summary>
+        /// <param name="applicationId">
+        /// The application ID.
+        /// </param>
+        /// <param name="lastServerCheck">
+        /// The date of the last server check for the application.
+        /// </param>
+        /// <exception cref="ApplicationNotRegisteredException">
+        /// The application is not registered.
+        /// </exception>
+        internal void SetLastServerCheck(string applicationId, DateTime lastServerCheck)
+        {
+            ParamValidator.CheckIsNotNullOrEmptyString(applicationId, "applicationId");
+
+            using (DbConnection connection = mPersistenceHelper.OpenConnection())
+            {
+                DbCommand command = connection.CreateCommand();
+
+                command.CommandText =
+                    "SELECT DeliveryTargetId FROM Application" +
+                    " WHERE ApplicationId = @applicationId;";
+                PersistenceHelper.AddParameter(command, "@applicationId", applicationId);
+
+                object deliveryTargetId = mPersistenceHelper.ExecuteScalar(command);
+
+                command.CommandText =
+                    "UPDATE DeliveryTarget SET LastServerCheck = @lastServerCheck" +
+                    " WHERE Unregistered = 0 AND Id = @deliveryTargetId;";
+                PersistenceHelper.AddParameter(command, "@lastServerCheck", lastServerCheck.ToUniversalTime());
+                PersistenceHelper.AddParameter(command, "@deliveryTargetId", deliveryTargetId);
+
+                // No row is updated when the application has no row or is flagged unregistered.
+                if (mPersistenceHelper.ExecuteNonQuery(command) <= 0)
+                {
+                    throw new ApplicationNotRegisteredException(applicationId);
+                }
+            }
         }
 
         /// <summary>

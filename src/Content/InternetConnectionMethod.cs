@@ -1,0 +1,12 @@
+namespace Intuit.Jalrato.Esd.WinClient.Api.Content
+{
+    /// <summary>
+    /// How an application reaches the internet.
+    /// </summary>
+    public enum InternetConnectionMethod
+    {
+        Automatic,
+        Direct,
+        Proxy
+    }
+}

@@ -1,0 +1,90 @@
+-- The tables of one persistent store; dates are stored in UTC.
+CREATE TABLE DeliveryTarget (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    Domain NVARCHAR(255),
+    ParentName NVARCHAR(255) NOT NULL DEFAULT '',
+    Name NVARCHAR(255),
+    DisplayName NVARCHAR(255),
+    Version NVARCHAR(64),
+    RegistrationDateTime DATETIME,
+    AuthorPhase TINYINT(1) NOT NULL DEFAULT 0,
+    TestPhase TINYINT(1) NOT NULL DEFAULT 0,
+    VerifiedPhase TINYINT(1) NOT NULL DEFAULT 0,
+    LivePhase TINYINT(1) NOT NULL DEFAULT 1,
+    Unregistered TINYINT(1) NOT NULL DEFAULT 0,
+    LastServerCheck DATETIME NULL
+) ENGINE=InnoDB;
+
+CREATE TABLE Application (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    DeliveryTargetId INT NOT NULL,
+    ApplicationId NVARCHAR(255) NOT NULL,
+    SharedDownloadsFeatureEnabled TINYINT(1) NOT NULL DEFAULT 0,
+    SharedDownloadsClient TINYINT(1) NOT NULL DEFAULT 0,
+    LastCheckForUpdatesReminder DATETIME,
+    LastUsedDateTime DATETIME,
+    InactiveIfNotUsedDays INT NOT NULL DEFAULT 0,
+    InternetConnectionMethod NVARCHAR(64),
+    InstallLoggingMode NVARCHAR(64),
+    ServerLoggingMode NVARCHAR(64),
+    AutomaticUpdateSetting NVARCHAR(64) NULL,
+    TimeOfDay NVARCHAR(4) NULL,
+    Monday TINYINT(1) NOT NULL DEFAULT 0,
+    Tuesday TINYINT(1) NOT NULL DEFAULT 0,
+    Wednesday TINYINT(1) NOT NULL DEFAULT 0,
+    Thursday TINYINT(1) NOT NULL DEFAULT 0,
+    Friday TINYINT(1) NOT NULL DEFAULT 0,
+    Saturday TINYINT(1) NOT NULL DEFAULT 0,
+    Sunday TINYINT(1) NOT NULL DEFAULT 0,
+    MessageServer TEXT NULL,
+    MetricsServer TEXT NULL,
+    PermitDiagnosticDataUpload TINYINT(1) NOT NULL DEFAULT 0,
+    RemindMeLaterDate DATETIME NULL
+) ENGINE=InnoDB;
+
+CREATE TABLE Component (
+    DeliveryTargetId INT NOT NULL,
+    ApplicationId NVARCHAR(255) NOT NULL,
+    ComponentId NVARCHAR(255) NOT NULL,
+    Enabled TINYINT(1) NOT NULL DEFAULT 1,
+    AutomaticUpdateSetting NVARCHAR(64) NULL
+) ENGINE=InnoDB;
+
+CREATE TABLE UXSettings (
+    ApplicationId INT NOT NULL PRIMARY KEY,
+    AppIconLocation TEXT,
+    BackgroundColor NVARCHAR(64),
+    BackgroundImageLocation TEXT,
+    BackgroundImageLayout NVARCHAR(64),
+    BannerImageLocation TEXT,
+    BaseFlatStyle NVARCHAR(64),
+    BaseFontFamilyName NVARCHAR(255),
+    BaseFontSizeInPoints DOUBLE,
+    ForegroundColor NVARCHAR(64),
+    RecommendedAutomaticUpdateSetting NVARCHAR(64),
+    UpdateWebsiteUri TEXT,
+    UpdatesByMailSupported TINYINT(1) NOT NULL DEFAULT 0,
+    PrivacyStatementUri TEXT,
+    CustomerSupportWebsiteUri TEXT,
+    CustomerSupportPhoneNumber NVARCHAR(64),
+    UpdatesByMailPhoneNumber NVARCHAR(64),
+    SupportedAutomaticUpdateSettings NVARCHAR(255),
+    HighlightColor NVARCHAR(64),
+    MaxDaysBetweenServerChecks INT NULL
+) ENGINE=InnoDB;
+
+CREATE TABLE ReporterSettings (
+    ApplicationId INT NOT NULL PRIMARY KEY,
+    ProblemReporterDestination TEXT,
+    ProblemReporterAlternateDestination TEXT,
+    DiagnosticsReporterDestination TEXT,
+    DiagnosticsReporterAlternateDestination TEXT,
+    ProductName NVARCHAR(255),
+    Version NVARCHAR(64)
+) ENGINE=InnoDB;
+
+CREATE TABLE State (
+    CheckingForUpdates TINYINT(1) NOT NULL DEFAULT 0
+) ENGINE=InnoDB;
+
+INSERT INTO State (CheckingForUpdates) VALUES (0);

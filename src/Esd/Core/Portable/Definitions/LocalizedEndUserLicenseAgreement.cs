@@ -1,0 +1,19 @@
+namespace Intuit.Jalrato.Esd.Core.Portable.Definitions
+{
+    /// <summary>
+    /// The licence-text files of a delivery package for one locale.
+    /// </summary>
+    public class LocalizedEndUserLicenseAgreement
+    {
+        /// <summary>
+        /// The locale, e.g. "en-US".
+        /// </summary>
+        public string Locale { get; set; }
+
+        /// <summary>
+        /// The file list: one line per file, "&lt;Url&gt; &lt;Size&gt; &lt;Sha256&gt;", newline-separated
+        /// (the same meaning as <see cref="ContentFileData"/>).
+        /// </summary>
+        public string FileContent { get; set; }
+    }
+}
