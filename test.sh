@@ -12,6 +12,8 @@ fi
 mysql -e "CREATE USER IF NOT EXISTS 'esd'@'localhost' IDENTIFIED BY 'esd'; GRANT ALL PRIVILEGES ON \`esd\\_%\`.* TO 'esd'@'localhost';" || exit 1
 
 dotnet build tests/Intuit.Jalrato.Esd.WinClient.Api.Tests -c Release -nologo -v q || exit 1
+# The update server stand-in, which tests start (UpdateServerProcess).
+dotnet build stubs/UpdateServer/UpdateServer.csproj -c Release -nologo -v q || exit 1
 
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -1)
 tests=tests/Intuit.Jalrato.Esd.WinClient.Api.Tests/bin/Release/net48/Intuit.Jalrato.Esd.WinClient.Api.Tests.dll

@@ -88,3 +88,45 @@ CREATE TABLE State (
 ) ENGINE=InnoDB;
 
 INSERT INTO State (CheckingForUpdates) VALUES (0);
+
+-- Delivered packages, as the XML of their DeliveryPackageData.
+CREATE TABLE DeliveryPackage (
+    UniqueId NVARCHAR(255) NOT NULL PRIMARY KEY,
+    ChannelId NVARCHAR(255) NOT NULL,
+    Sequence INT NOT NULL,
+    Data MEDIUMTEXT NOT NULL,
+    Hidden TINYINT(1) NOT NULL DEFAULT 0,
+    EndUserLicenseAgreementDeclined TINYINT(1) NOT NULL DEFAULT 0,
+    DownloadPhase NVARCHAR(64) NOT NULL DEFAULT 'NotDownloaded'
+) ENGINE=InnoDB;
+
+-- What the client did: checks for updates, downloads and installs.
+CREATE TABLE Activity (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    ActivityType NVARCHAR(32) NOT NULL,
+    ApplicationId NVARCHAR(255) NOT NULL,
+    ChannelId NVARCHAR(255) NULL,
+    PackageUniqueId NVARCHAR(255) NULL,
+    StartDateTime DATETIME NOT NULL,
+    EndDateTime DATETIME NOT NULL,
+    ResultCode INT NULL,
+    Message TEXT NULL,
+    Details TEXT NULL,
+    BytesTransferred BIGINT NOT NULL DEFAULT 0,
+    RemoteName TEXT NULL,
+    LocalName TEXT NULL,
+    RestartType NVARCHAR(32) NULL,
+    UserSolicited TINYINT(1) NOT NULL DEFAULT 0,
+    FallbackMode TINYINT(1) NOT NULL DEFAULT 0,
+    FallbackTrigger INT NULL,
+    MetricsSender TINYINT(1) NOT NULL DEFAULT 0,
+    Acknowledged TINYINT(1) NOT NULL DEFAULT 0
+) ENGINE=InnoDB;
+
+-- The client's own settings: one row.
+CREATE TABLE Settings (
+    InstallRateBytesPerSec DOUBLE NOT NULL DEFAULT 0,
+    InstallCount INT NOT NULL DEFAULT 0
+) ENGINE=InnoDB;
+
+INSERT INTO Settings (InstallRateBytesPerSec, InstallCount) VALUES (0, 0);

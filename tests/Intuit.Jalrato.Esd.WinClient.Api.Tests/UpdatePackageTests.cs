@@ -1,0 +1,430 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using Intuit.Jalrato.Esd.Client.DataAccess;
+using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
+using Intuit.Jalrato.Esd.Core.Portable.Definitions;
+using Intuit.Jalrato.Esd.Core.Portable.Exceptions;
+using Intuit.Jalrato.Esd.Core.Specific.Installation;
+using Intuit.Jalrato.Esd.Core.Specific.Net;
+using Intuit.Jalrato.Esd.Stubs.Windows;
+using Intuit.Jalrato.Esd.WinClient.Api.Content;
+using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
+using Intuit.Jalrato.Esd.WinClient.Api.Internal.Content;
+using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
+using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataConversion;
+using Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced;
+using Xunit;
+
+namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
+{
+    /// <summary>
+    /// Issue 3's package facts, pre-installation files, download and install, against the update
+    /// server stand-in and the Windows Installer stand-in; then the rules they rest on.
+    /// </summary>
+    public class UpdatePackageTests : IClassFixture<UpdateServerProcess>, IDisposable
+    {
+        private const string Patch1Code = "{A1B2C3D4-0001-4000-8000-000000000001}";
+        private readonly TestStore mStore = new TestStore();
+        private readonly UpdateServerProcess mServer;
+
+        public UpdatePackageTests(UpdateServerProcess server)
+        {
+            mServer = server;
+            Environment.SetEnvironmentVariable("ESD_MESSAGE_SERVER", server.Uri.ToString());
+            TestStore.Register();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("ESD_MESSAGE_SERVER", null);
+            mStore.Dispose();
+        }
+
+        /// <summary>
+        /// Stores the sample publication's package of that name, changed as given, and converts the
+        /// stored data.
+        /// </summary>
+        private MicrosoftPatchSetUpdatePackage Package(string name, Action<DeliveryPackageData> change = null)
+        {
+            byte[] xml = new HttpClientBase("tests").DownloadData(new Uri(mServer.Uri, "messages?channel=CTG/SampleApp/1.0&phases=Live,Test"), null);
+            DeliveryPackageData data = ((DeliveryPackageData[])new XmlSerializer(typeof(DeliveryPackageData[]))
+                .Deserialize(new MemoryStream(xml))).Single(p => p.InternalName == name);
+            change?.Invoke(data);
+            DeliveryPackageDataAccessor accessor = new DeliveryPackageDataAccessor(mStore.Directory);
+            accessor.AddDeliveryPackage(data);
+            DeliveryPackageData stored = accessor.GetUpdates(new DeliveryTarget[] { ApplicationDescriptor.FromDatabase(TestStore.ApplicationId) })
+                .Single(p => p.InternalName == name);
+            return (MicrosoftPatchSetUpdatePackage)DataConverter.Convert(stored, TestStore.ApplicationId);
+        }
+
+        private static MicrosoftPatchSetUpdatePackage Downloaded(MicrosoftPatchSetUpdatePackage package)
+        {
+            bool completed;
+            package.Download(out completed);
+            Assert.True(completed);
+            return package;
+        }
+
+        /// <summary>
+        /// Installs the sample application's product, with one file, in the Windows Installer stand-in.
+        /// </summary>
+        private string InstallProduct()
+        {
+            string file = Path.Combine(mStore.Directory, "SampleApp.exe");
+            File.WriteAllText(file, "");
+            WindowsInstaller.InstallProduct(TestStore.ApplicationId, "Sample App", new[] { file });
+            return file;
+        }
+
+        private static Process WaitForHolder(string file)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                Process holder = ProcessRestartManager.GetProcessesUsingFiles(new[] { file }).FirstOrDefault();
+                if (holder != null)
+                    return holder;
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException("Nothing holds " + file);
+        }
+
+        #region Jobs
+
+        [Fact]
+        public void FactsComeFromTheStoredData()
+        {
+            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
+
+            Assert.Equal(UpdateType.Normal, package.UpdateType);
+            Assert.Equal(UpdateImportance.Critical, package.Importance);
+            Assert.Equal(OptionalUpdateSelectionType.SelectedByDefault, package.OptionalUpdateSelectionType);
+            Assert.Equal(RequiresComputerRestart.No, package.RequiresComputerRestart);
+            Assert.True(package.HasReleaseNotes && package.HasEndUserLicenseAgreement);
+            Assert.False(Package("Patch2").HasEndUserLicenseAgreement);
+            Assert.Equal(59, package.InstallableContentSizeInBytes);
+            Assert.Equal(TimeSpan.FromSeconds(59 / 36000.0), package.EstimatedInstallTime);
+            Assert.Equal(new[] { Patch1Code }, package.MicrosoftPatchMetaInfoList.Select(p => p.PatchCode));
+            Assert.Throws<GeneralException>(() => Package("Patch2", d => d.UpdateInfo.Importance = "Urgent").Importance);
+        }
+
+        [Fact]
+        public void PreInstallationFilesAreDownloadedBesideTheContent()
+        {
+            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
+            Assert.Null(package.ReleaseNotes);
+            Assert.Null(package.EndUserLicenseAgreement);
+            int progress = 0;
+            package.DownloadPreInstallationFilesProgressChanged += (sender, args) => progress++;
+            bool canceled;
+
+            package.DownloadPreInstallationFiles(true, true, out canceled);
+
+            Assert.False(canceled);
+            Assert.True(progress > 0);
+            Assert.EndsWith("/N/en-US/notes.htm", package.ReleaseNotes.LocalPath);
+            Assert.True(File.Exists(package.EndUserLicenseAgreement.LocalPath));
+            // Through the Work Manager stand-in: a one-line .txt main file gives the URL it holds.
+            MicrosoftPatchSetUpdatePackage online = Package("Patch2");
+            online.DownloadPreInstallationFiles(true, false, out canceled);
+            Assert.Equal(new Uri("https://example.com/sampleapp/1.0/patch2-notes.htm"), online.ReleaseNotes);
+
+            MicrosoftPatchSetUpdatePackage missing = Package("Patch3", d => d.InstallerInfo.ReleaseNotes[0].FileContent = "content/Patch3/gone.htm 1 00");
+            Assert.Equal(404, Assert.Throws<DownloadException>(() => missing.DownloadPreInstallationFiles(true, true, out canceled)).ErrorCode);
+            ActivityBase activity = Assert.Single(missing.DataAccessor.GetAllActivities(new[] { missing.DeliveryTarget }, null, null, null));
+            Assert.Equal(404, activity.ResultCode);
+        }
+
+        [Fact]
+        public void DownloadFetchesTheCheckedContentIntoTheStore()
+        {
+            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
+            List<DeliveryPackageDownloadProgressChangedEventArgs> progress = new List<DeliveryPackageDownloadProgressChangedEventArgs>();
+            DeliveryPackageDownloadCompletedEventArgs result = null;
+            package.DownloadProgressChanged += (sender, args) => progress.Add(args);
+            package.DownloadCompleted += (sender, args) => result = args;
+
+            Downloaded(package);
+
+            Assert.Null(result.Error);
+            Assert.Equal(100, progress.Last().ProgressPercentage);
+            Assert.NotNull(progress.Last().EstimatedTimeRemaining);
+            Assert.True(File.Exists(Path.Combine(package.GetContentDirectory(), "Patch1.msp")));
+            Assert.Equal(DeliveryPackageDownloadPhase.DownloadCompleted, DataConverter.Convert(package.Data, TestStore.ApplicationId).DownloadPhase);
+        }
+
+        [Fact]
+        public void DownloadStopsOnCancelAndRefusesAnotherHash()
+        {
+            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
+            DeliveryPackageDownloadCompletedEventArgs result = null;
+            package.DownloadProgressChanged += (sender, args) => package.CancelAsync();
+            package.DownloadCompleted += (sender, args) => result = args;
+            bool completed;
+
+            package.Download(out completed);
+
+            Assert.False(completed);
+            Assert.True(result.Cancelled);
+            Assert.False(File.Exists(Path.Combine(package.GetContentDirectory(), "Patch1.msp")));
+            Assert.Equal(DeliveryPackageDownloadPhase.NotDownloaded, package.DownloadPhase);
+
+            MicrosoftPatchSetUpdatePackage other = Package("Patch2", d => d.ContentFiles[0].Sha256 = new string('0', 64));
+            other.DownloadCompleted += (sender, args) => result = args;
+            other.Download(out completed);
+            Assert.IsType<DownloadException>(result.Error);
+            Assert.False(File.Exists(Path.Combine(other.GetContentDirectory(), "Patch2.msp")));
+            Assert.Single(other.DataAccessor.GetAllActivities(new[] { other.DeliveryTarget }, null, null, null));
+        }
+
+        [Fact]
+        public void InstallAppliesThePatchAndRestartsTheApplicationItShutDown()
+        {
+            string file = InstallProduct();
+            Process holder = Process.Start(new ProcessStartInfo("tail", "-f \"" + file + "\"") { UseShellExecute = false });
+            try
+            {
+                WaitForHolder(file);
+                // Large enough, by its data, to count in the running install rate.
+                MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1", d => d.ContentSizeInBytes = 1000000));
+                List<int> progress = new List<int>();
+                InstallCompletedEventArgs result = null;
+                package.ProgressChanged += (sender, args) => progress.Add(args.ProgressPercentage);
+                package.InstallCompleted += (sender, args) => result = args;
+                bool canceled;
+
+                package.Install(true, null, out canceled);
+
+                Assert.False(canceled);
+                Assert.Null(result.Error);
+                Assert.Equal(100, progress.Last());
+                Assert.Equal(RestartType.ApplicationRestart, result.RequiredRestartType);
+                Assert.Equal(new[] { Patch1Code }, WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
+                Assert.Equal(0, Assert.Single(package.DataAccessor.GetInstallActivitiesForPackage(package)).ResultCode);
+                Assert.Equal(1, new SettingsDataAccessor().GetInstallCount());
+                Assert.True(package.RestartApplications());
+                Assert.NotEqual(holder.Id, WaitForHolder(file).Id);
+            }
+            finally
+            {
+                foreach (Process process in ProcessRestartManager.GetProcessesUsingFiles(new[] { file }))
+                    process.Kill();
+            }
+        }
+
+        [Fact]
+        public void AFailedInstallIsLoggedAndTheNextOneWritesAVerboseLog()
+        {
+            MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
+            bool canceled;
+
+            Assert.Throws<GeneralException>(() => package.Install(true, null, out canceled));
+            Assert.Equal(MsiPatchSetInstallProvider.ErrorPatchTargetNotFound,
+                Assert.Single(package.DataAccessor.GetInstallActivitiesForPackage(package)).ResultCode);
+
+            InstallProduct();
+            package.Install(true, null, out canceled);
+            string log = Assert.Single(Directory.GetFiles(Path.Combine(mStore.Directory, "Logs", "MSI"), "Patch1_1.0_*.wil"));
+            Assert.Contains("Applying patch " + Patch1Code, File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void APatchFileWithAnotherHashIsRefusedAndDeleted()
+        {
+            InstallProduct();
+            MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
+            string patch = Path.Combine(package.GetContentDirectory(), "Patch1.msp");
+            File.AppendAllText(patch, "tampered");
+            bool canceled;
+
+            GeneralException error = Assert.Throws<GeneralException>(() => package.Install(true, null, out canceled));
+
+            Assert.IsType<InvalidSignatureException>(error.InnerException);
+            Assert.False(File.Exists(patch));
+            Assert.Empty(WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
+            Assert.Equal(DeliveryPackageDownloadPhase.NotDownloaded, package.DownloadPhase);
+        }
+
+        [Fact]
+        public async Task PauseResumeAndCancelReachTheInstall()
+        {
+            InstallProduct();
+            MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
+            package.PauseAsync();
+            Task<bool> install = Task.Run(() => { bool canceled; package.Install(true, null, out canceled); return canceled; });
+            Assert.NotSame(install, await Task.WhenAny(install, Task.Delay(1000)));
+            package.ResumeAsync();
+            Assert.False(await install);
+            Assert.Single(WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
+
+            MicrosoftPatchSetUpdatePackage paused = Downloaded(Package("Patch2"));
+            paused.PauseAsync();
+            install = Task.Run(() => { bool canceled; paused.Install(true, null, out canceled); return canceled; });
+            Assert.NotSame(install, await Task.WhenAny(install, Task.Delay(1000)));
+            paused.CancelAsync();
+            Assert.True(await install);
+            Assert.Single(WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
+        }
+
+        [Fact]
+        public void LicenceAcceptanceAndDeclineLast()
+        {
+            Package("Patch1").DeclineEndUserLicenseAgreement();
+            Assert.True(Package("Patch1").IsEndUserLicenseAgreementDeclined);
+
+            Package("Patch1").AcceptEndUserLicenseAgreement();
+            Assert.False(Package("Patch1").IsEndUserLicenseAgreementDeclined);
+        }
+
+        [Fact]
+        public void AHiddenUpdateStaysOutUntilAllAreUnhidden()
+        {
+            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
+            Package("Patch2");
+            DeliveryTarget[] targets = { package.DeliveryTarget };
+
+            package.Hide();
+
+            Assert.Equal(new[] { "Patch2" }, package.DataAccessor.GetUpdates(targets).Select(p => p.InternalName));
+            package.DataAccessor.UnhideAllUpdates(targets);
+            Assert.Equal(new[] { "Patch1", "Patch2" }, package.DataAccessor.GetUpdates(targets).Select(p => p.InternalName));
+        }
+
+        [Fact]
+        public void ActivityHistoryIsNewestFirstWithinItsRangeAndAcknowledgedOnce()
+        {
+            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
+            DeliveryPackageDataAccessor accessor = package.DataAccessor;
+            DeliveryTarget[] targets = { package.DeliveryTarget };
+            DateTime day = DateTime.Now.Date;
+            accessor.LogCheckForUpdatesActivity(TestStore.ApplicationId, day.AddDays(-3), day.AddDays(-3), null, null, "offline", null, true, false);
+            accessor.LogDownloadActivity(package, day.AddDays(-2), day.AddDays(-2), 0, null, null, null, 59, null, null, true, false);
+            accessor.LogInstallActivity(package, day.AddDays(-1), day.AddDays(-1), 0, null, null, null, RestartType.None, false, true, false, null, false);
+
+            List<ActivityBase> all = accessor.GetAllActivities(targets, null, null, null);
+            Assert.Equal(new[] { day.AddDays(-1), day.AddDays(-2), day.AddDays(-3) }, all.Select(a => a.EndDateTime));
+            InstallUpdateActivity install = Assert.IsType<InstallUpdateActivity>(all[0]);
+            Assert.True(install.IsSuccessful);
+            Assert.Equal("Patch1", install.UpdatePackage.InternalName);
+            Assert.Equal(day.AddDays(-2), Assert.Single(accessor.GetAllActivities(targets, day.AddDays(-2.5), day.AddDays(-1.5), null)).EndDateTime);
+            Assert.Equal(2, accessor.GetAllActivities(targets, null, null, 2).Count);
+
+            Assert.Single(accessor.GetUnacknowledgedInstallActivities(targets));
+            accessor.AcknowledgeUnacknowledgedInstallActivities(targets);
+            Assert.Empty(accessor.GetUnacknowledgedInstallActivities(targets));
+        }
+
+        #endregion
+
+        #region Rules
+
+        /// <summary>
+        /// Exposes Installer's protected rules.
+        /// </summary>
+        private class Probe : MicrosoftPatchSetUpdatePackage
+        {
+            public Probe(DeliveryPackageData data)
+                : base(data, TestStore.ApplicationId)
+            {
+            }
+
+            public static void Record(double bytes, double seconds)
+            {
+                UpdateAverageInstallRate(bytes, TimeSpan.FromSeconds(seconds));
+            }
+
+            public InstallLoggingMode VerboseLogging()
+            {
+                return ShouldEnableVerboseLogging();
+            }
+        }
+
+        [Fact]
+        public void TimeEstimateUsesDomainRatesUntilTheFirstInstallThenTheRunningAverage()
+        {
+            MicrosoftPatchSetUpdatePackage ctg = Package("Patch1");
+            Assert.Equal(100, ctg.CalculateTimeEstimate(3600000).TotalSeconds);
+            Assert.Equal(36, Package("Patch2", d => d.Domain = "POS").CalculateTimeEstimate(3600000).TotalSeconds);
+            Assert.Equal(300, ctg.CalculateTimeEstimate(50000000).TotalSeconds);
+            Assert.Equal(300, Package("Patch3", d => d.Domain = "QB").CalculateTimeEstimate(1000).TotalSeconds);
+
+            Probe.Record(50000, 1);
+            Probe.Record(200000, 100);
+            Assert.Equal(0, new SettingsDataAccessor().GetInstallCount());
+            Probe.Record(200000, 2);
+            Probe.Record(600000, 2);
+
+            Assert.Equal(2, new SettingsDataAccessor().GetInstallCount());
+            Assert.Equal(5, ctg.CalculateTimeEstimate(1000000).TotalSeconds);
+        }
+
+        [Theory]
+        [InlineData("notes.txt", "https://example.com/notes.htm", "https://example.com/notes.htm")]
+        [InlineData("notes.txt", "http://example.com/notes.htm", "http://example.com/notes.htm")]
+        [InlineData("notes.txt", "https://example.com/a.htm\nhttps://example.com/b.htm", null)]
+        [InlineData("notes.htm", "https://example.com/notes.htm", null)]
+        public void ReleaseNotesAreTheUrlOfAOneLineTextFileElseTheFile(string mainFile, string content, string url)
+        {
+            MicrosoftPatchSetUpdatePackage package = Package("Patch2", d => d.InstallerInfo.ReleaseNotes[0].MainFile = mainFile);
+            string path = package.Combine(package.GetLocalizedSubdirectory("N", "en-US"), mainFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+
+            Assert.Equal(new Uri(url ?? path), package.ReleaseNotes);
+        }
+
+        [Fact]
+        public void VerboseLoggingFollowsTheSettingElseTheLatestInstall()
+        {
+            Probe probe = new Probe(Package("Patch1").Data);
+            DateTime now = DateTime.Now;
+            Assert.Equal(InstallLoggingMode.None, probe.VerboseLogging());
+
+            probe.DataAccessor.LogInstallActivity(probe, now.AddMinutes(-3), now.AddMinutes(-2), 1603, null, "failed", null,
+                RestartType.None, false, true, false, null, false);
+            probe.DataAccessor.LogInstallActivity(probe, now.AddMinutes(-5), now.AddMinutes(-4), 0, null, null, null,
+                RestartType.None, false, true, false, null, false);
+            Assert.Equal(InstallLoggingMode.Verbose, probe.VerboseLogging());
+
+            probe.DataAccessor.LogInstallActivity(probe, now.AddMinutes(-1), now, 0, null, null, null,
+                RestartType.None, false, true, false, null, false);
+            Assert.Equal(InstallLoggingMode.None, probe.VerboseLogging());
+
+            new DeliveryTargetDataAccessor(mStore.Directory).SetInstallLoggingMode(TestStore.ApplicationId, InstallLoggingMode.Verbose);
+            Assert.Equal(InstallLoggingMode.Verbose, probe.VerboseLogging());
+        }
+
+        [Fact]
+        public void RestartTypeConverts()
+        {
+            Assert.Equal(RestartType.None, RestartTypeConverter.FromRestartTypeInternal(RestartTypeInternal.NotRequired));
+            Assert.Equal(RestartType.ApplicationRestart, RestartTypeConverter.FromRestartTypeInternal(RestartTypeInternal.PossiblyRequired));
+            Assert.Equal(RestartType.ComputerRestart, RestartTypeConverter.FromRestartTypeInternal(RestartTypeInternal.RequiredDefinitely));
+        }
+
+        [Fact]
+        public void ACancelBeforeTheInstallStartsInstallsNothingAndLogsNothing()
+        {
+            InstallProduct();
+            MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
+            InstallCompletedEventArgs result = null;
+            package.InstallCompleted += (sender, args) => result = args;
+            package.CancelAsync();
+            bool canceled;
+
+            package.Install(true, null, out canceled);
+
+            Assert.True(canceled);
+            Assert.Null(result);
+            Assert.Empty(WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
+            Assert.Empty(package.DataAccessor.GetInstallActivitiesForPackage(package));
+        }
+
+        #endregion
+    }
+}
