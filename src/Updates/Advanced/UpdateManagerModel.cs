@@ -29,7 +29,6 @@ using Intuit.Jalrato.Esd.WinClient.Api.Internal.Content;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataConversion;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Updates;
 
 namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 {
@@ -2774,7 +2773,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 
 					// Critical updates ignore both remind-me-later and the download state. Others
 					// need either the AutoCheck setting or an already completed download.
-					if ( package.Importance == Importance.Critical )
+					if ( package.Importance == UpdateImportance.Critical )
 						toReturn.Add( package );
 					else
 					{

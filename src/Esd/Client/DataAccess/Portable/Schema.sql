@@ -89,6 +89,12 @@ CREATE TABLE State (
 
 INSERT INTO State (CheckingForUpdates) VALUES (0);
 
+-- The highest message Sequence that each channel of the message server has delivered.
+CREATE TABLE MessageHistory (
+    ChannelId NVARCHAR(255) NOT NULL PRIMARY KEY,
+    LastSequence INT NOT NULL
+) ENGINE=InnoDB;
+
 -- Delivered packages, as the XML of their DeliveryPackageData.
 CREATE TABLE DeliveryPackage (
     UniqueId NVARCHAR(255) NOT NULL PRIMARY KEY,
