@@ -970,6 +970,45 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
         }
 
         /// <summary>
+        /// Gets the date of the last server check for an installed application.
+        /// </summary>
+        /// <param name="applicationId">
+        /// The application ID.
+        /// </param>
+        /// <returns>
+        /// The date of the last server check for the application, or <code>null</code> if the
+        /// application has never made a server request.
+        /// </returns>
+        /// <exception cref="ApplicationNotRegisteredException">
+        /// The application is not registered.
+        /// </exception>
+        internal DateTime? GetLastServerCheck(string applicationId)
+        {
+            ParamValidator.CheckIsNotNullOrEmptyString(applicationId, "applicationId");
+
+            using (DbConnection connection = mPersistenceHelper.OpenConnection())
+            {
+                DbCommand command = connection.CreateCommand();
+
+                command.CommandText =
+                    "SELECT dt.LastServerCheck FROM DeliveryTarget dt" +
+                    " JOIN Application a ON a.DeliveryTargetId = dt.Id" +
+                    " WHERE dt.Unregistered = 0 AND a.ApplicationId = @applicationId;";
+                PersistenceHelper.AddParameter(command, "@applicationId", applicationId);
+
+                List<Object[]> results = mPersistenceHelper.ExecuteReader(command);
+
+                if (results.Count == 0)
+                {
+                    throw new ApplicationNotRegisteredException(applicationId);
+                }
+
+                // A NULL column means the application has never checked the server.
+                return results[0][0] == null ? (DateTime?)null : ((DateTime)results[0][0]).ToLocalTime();
+            }
+        }
+
+        /// <summary>
         /// Sets the date of the last server check for an installed application.
         /// </summary>
         /// <param name="applicationId">

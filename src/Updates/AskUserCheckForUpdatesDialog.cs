@@ -1,0 +1,66 @@
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+using Intuit.Jalrato.Esd.WinClient.Api.Content;
+using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
+using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
+using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
+using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
+
+namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
+{
+    /// <summary>
+    /// Asks the user whether to check for updates now: the result is Yes or No. Showing it
+    /// records the date of the last check-for-updates reminder.
+    /// </summary>
+    public class AskUserCheckForUpdatesDialog : UXDialog
+    {
+        private static ApiLogger mLog = ApiLogger.GetInstance(MethodBase.GetCurrentMethod().DeclaringType);
+
+        #region Constructors
+
+        private AskUserCheckForUpdatesDialog(string applicationId)
+            : base(applicationId, 400, 85)
+        {
+            AddLabel("questionLabel", "Do you want " + DialogData.DisplayName + " to check for updates now?");
+            AddButton("noButton", "No", delegate { Finish(DialogResult.No); });
+            AcceptButton = AddButton("yesButton", "Yes", delegate { Finish(DialogResult.Yes); });
+        }
+
+        /// <summary>
+        /// Creates the dialog of a registered application.
+        /// </summary>
+        /// <param name="applicationId">The unique identifier of the application.</param>
+        public static AskUserCheckForUpdatesDialog CreateInstance(string applicationId)
+        {
+            try
+            {
+                mLog.Method(MethodBase.GetCurrentMethod(), applicationId);
+
+                return new AskUserCheckForUpdatesDialog(applicationId);
+            }
+            catch (Exception ex)
+            {
+                mLog.Error(ex);
+
+                if (!(ex is BaseException))
+                    throw new GeneralException(ex.Message, ex);
+                else
+                    throw;
+            }
+        }
+
+        #endregion
+
+        #region Form overrides
+
+        protected override void OnShown(EventArgs e)
+        {
+            string directory = ApplicationDescriptor.GetExistingPersistentStoreDirectory(DialogData.ApplicationId);
+            new DeliveryTargetDataAccessor(directory).SetLastCheckForUpdatesReminder(DialogData.ApplicationId, DateTime.Now);
+            base.OnShown(e);
+        }
+
+        #endregion
+    }
+}
