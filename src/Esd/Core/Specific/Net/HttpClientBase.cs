@@ -13,7 +13,10 @@ namespace Intuit.Jalrato.Esd.Core.Specific.Net
     internal class HttpClientBase
     {
         private readonly string mUserAgent;
-        private int mTimeoutMilliseconds = 100000;
+        /// <summary>
+        /// The timeout of each request and of each read.
+        /// </summary>
+        private const int TIMEOUT_MILLISECONDS = 100000;
 
         /// <summary>
         /// Creates a client that sends the given user agent.
@@ -21,15 +24,6 @@ namespace Intuit.Jalrato.Esd.Core.Specific.Net
         public HttpClientBase(string userAgent)
         {
             mUserAgent = userAgent;
-        }
-
-        /// <summary>
-        /// The timeout of each request and of each read, in milliseconds (100 seconds by default).
-        /// </summary>
-        public int TimeoutMilliseconds
-        {
-            get { return mTimeoutMilliseconds; }
-            set { mTimeoutMilliseconds = value; }
         }
 
         /// <summary>
@@ -142,8 +136,8 @@ namespace Intuit.Jalrato.Esd.Core.Specific.Net
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = method;
             request.UserAgent = mUserAgent;
-            request.Timeout = mTimeoutMilliseconds;
-            request.ReadWriteTimeout = mTimeoutMilliseconds;
+            request.Timeout = TIMEOUT_MILLISECONDS;
+            request.ReadWriteTimeout = TIMEOUT_MILLISECONDS;
             return request;
         }
 
