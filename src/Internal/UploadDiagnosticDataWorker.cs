@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Intuit.Jalrato.Esd.Core.Specific.Net;
+using Intuit.Jalrato.Esd.WinClient.Api.Configuration;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
@@ -56,9 +57,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal
             try
             {
                 string dataDirectory = ApplicationDescriptor.GetExistingPersistentStoreDirectory(mApplicationId);
-                DeliveryTargetDataAccessor settings = new DeliveryTargetDataAccessor(dataDirectory);
-                string metricsServer = settings.GetMetricsServer(mApplicationId);
-                if (metricsServer == null || false == settings.GetPermitDiagnosticDataUpload(mApplicationId))
+                if (false == ConfigurationManager.GetSettings(mApplicationId).IsMetricsSender)
                 {
                     mLog.Debug("Diagnostic data upload is not permitted");
                     return;
@@ -72,6 +71,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal
                     Thread.Sleep(delay);
                 }
 
+                string metricsServer = new DeliveryTargetDataAccessor(dataDirectory).GetMetricsServer(mApplicationId);
                 Uri uri = new Uri(new Uri(metricsServer.TrimEnd('/') + "/"),
                     "diagnostics?application=" + Uri.EscapeDataString(mApplicationId));
                 HttpClientBase client = new HttpClientFactory().CreateHttpClient(NetworkUtilities.GetIntuitUpdaterUserAgentText());
