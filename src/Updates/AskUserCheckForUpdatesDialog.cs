@@ -25,6 +25,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
             AddLabel("questionLabel", "Do you want " + DialogData.DisplayName + " to check for updates now?");
             AddButton("noButton", "No", delegate { Finish(DialogResult.No); });
             AcceptButton = AddButton("yesButton", "Yes", delegate { Finish(DialogResult.Yes); });
+            ActiveControl = (Control)AcceptButton;
         }
 
         /// <summary>

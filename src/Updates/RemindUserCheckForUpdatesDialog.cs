@@ -33,6 +33,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
                 + " Do you want to check for updates now?");
             AddButton("laterButton", "Later", delegate { Finish(DialogResult.No); });
             AcceptButton = AddButton("checkNowButton", "Check now", delegate { Finish(DialogResult.Yes); });
+            ActiveControl = (Control)AcceptButton;
         }
 
         /// <summary>

@@ -167,7 +167,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
             if (mList.Items.Count == 0)
                 Stage("No updates are available.", false);
             else
-                Stage(mList.Items.Count + " updates are available. Choose the ones to install.", false, mInstall, mRemind);
+                Stage(mList.Items.Count + (mList.Items.Count == 1 ? " update is" : " updates are") + " available. Choose the ones to install.", false, mInstall, mRemind);
         }
 
         private void OnInstall(object sender, EventArgs e)

@@ -1,18 +1,26 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
 using Intuit.Jalrato.Esd.WinClient.Api.Configuration;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
 using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
+using Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced;
 using Xunit;
 
 namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
 {
-    public class RegistrationTests : IDisposable
+    public class RegistrationTests : IClassFixture<UpdateServerProcess>, IDisposable
     {
         private readonly TestStore mStore = new TestStore();
+        private readonly UpdateServerProcess mServer;
+
+        public RegistrationTests(UpdateServerProcess server)
+        {
+            mServer = server;
+        }
 
         public void Dispose()
         {
@@ -75,9 +83,23 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             Assert.False(ComponentDescriptor.IsRegistered(TestStore.ApplicationId, "Reports"));
             Assert.Throws<ApplicationNotRegisteredException>(() => ApplicationDescriptor.FromDatabase(TestStore.ApplicationId));
 
-            TestStore.Register(Component("Reports", "1.0"));
+            ApplicationDescriptor application = TestStore.Register(Component("Reports", "1.0"));
+            application.DisplayName = "Sample App 2";
+            application.Register();
             Assert.True(ApplicationDescriptor.IsRegistered(TestStore.ApplicationId));
             Assert.True(ComponentDescriptor.IsRegistered(TestStore.ApplicationId, "Reports"));
+            Assert.Equal("Sample App 2", ApplicationDescriptor.FromDatabase(TestStore.ApplicationId).DisplayName);
+
+            // The reinstalled application checks for updates.
+            Environment.SetEnvironmentVariable("ESD_MESSAGE_SERVER", mServer.Uri.ToString());
+            UpdateManagerModel model = new UpdateManagerModel(TestStore.ApplicationId);
+            CheckForUpdatesCompletedEventArgs result = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            model.CheckForUpdatesCompleted += (sender, args) => { result = args; done.Set(); };
+            model.CheckForUpdatesAsync();
+            Assert.True(done.WaitOne(60000));
+            Environment.SetEnvironmentVariable("ESD_MESSAGE_SERVER", null);
+            Assert.Null(result.Error);
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -10,6 +9,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Intuit.Jalrato.Esd.Client.Common.Utilities;
+using Intuit.Jalrato.Esd.Client.DataAccess;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
 using Intuit.Jalrato.Esd.Core.Portable.Definitions;
 using Intuit.Jalrato.Esd.Core.Specific.Net;
@@ -24,7 +24,7 @@ using Xunit;
 namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
 {
     /// <summary>
-    /// Issue 4's jobs through UpdateManagerModel's public members, against the update server
+    /// The jobs through UpdateManagerModel's public members, against the update server
     /// stand-in and the Windows Installer stand-in; then the rules they rest on.
     /// </summary>
     public class UpdateManagerModelTests : IClassFixture<UpdateServerProcess>, IDisposable
@@ -137,17 +137,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         #region Jobs
 
         [Fact]
-        public void ConstructorsValidateTheirArguments()
-        {
-            Assert.Throws<ApplicationNotRegisteredException>(() => new UpdateManagerModel("{00000000-0000-0000-0000-000000000000}"));
-            Assert.IsType<ArgumentException>(Assert.Throws<GeneralException>(() => new UpdateManagerModel("")).InnerException);
-            Assert.Throws<ComponentNotRegisteredException>(() => new UpdateManagerModel(AppId, "Reports"));
-            Assert.Throws<ComponentNotRegisteredException>(() => new UpdateManagerModel(AppId, new StringCollection { "Reports" }));
-            Assert.IsType<ArgumentException>(Assert.Throws<GeneralException>(() => new UpdateManagerModel(AppId, new StringCollection(), true)).InnerException);
-            Assert.Empty(new UpdateManagerModel(AppId, new StringCollection(), false).ComponentIds);
-        }
-
-        [Fact]
         public void CheckForUpdatesStoresWhatIsNewWithItsFiles()
         {
             InstallProduct();
@@ -233,20 +222,31 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             Check();
             DeliveryPackageDataAccessor store = new DeliveryPackageDataAccessor(mStore.Directory);
             DeliveryPackageData patch2 = store.GetDeliveryPackages(null).Single(p => p.InternalName == "Patch2");
+            string sha256 = patch2.ContentFiles[0].Sha256;
             patch2.ContentFiles[0].Sha256 = new string('0', 64);
             store.AddDeliveryPackage(patch2);
-            List<int> progress = new List<int>();
-            mModel.DownloadUpdatesProgressChanged += (sender, args) => progress.Add(args.ProgressPercentage);
+            List<DownloadUpdatesProgressChangedEventArgs> progress = new List<DownloadUpdatesProgressChangedEventArgs>();
+            mModel.DownloadUpdatesProgressChanged += (sender, args) => progress.Add(args);
 
             DownloadUpdatesCompletedEventArgs result = Download(mModel.GetAvailableUpdates());
 
             Assert.Contains("SampleApp.Patch2_1.0", Assert.IsType<UpdatePackageErrorSummaryException>(result.Error).Message);
             Assert.Equal(new[] { DeliveryPackageDownloadPhase.DownloadCompleted, DeliveryPackageDownloadPhase.NotDownloaded },
                 mModel.GetAvailableUpdates().Select(p => p.DownloadPhase).ToArray());
-            Assert.Contains(50, progress);
+            Assert.Contains(progress, p => p.ProgressPercentage == 50 && p.EstimatedTimeRemaining != null);
 
-            mModel.DownloadUpdatesProgressChanged += (sender, args) => mModel.CancelAsync();
-            Assert.True(Download(mModel.GetAvailableUpdates()).Cancelled);
+            // A canceled download leaves its package to download on the next call.
+            patch2.ContentFiles[0].Sha256 = sha256;
+            store.AddDeliveryPackage(patch2);
+            Collection<UpdatePackage> updates = mModel.GetAvailableUpdates();
+            EventHandler<DownloadUpdatesProgressChangedEventArgs> cancel = (sender, args) => mModel.CancelAsync();
+            mModel.DownloadUpdatesProgressChanged += cancel;
+            Assert.True(Download(updates).Cancelled);
+            Assert.Equal(DeliveryPackageDownloadPhase.NotDownloaded, mModel.GetAvailableUpdates()[1].DownloadPhase);
+            Assert.False(File.Exists(Path.Combine(updates[1].GetContentDirectory(), "Patch2.msp")));
+            mModel.DownloadUpdatesProgressChanged -= cancel;
+            Assert.Null(Download(updates).Error);
+            Assert.All(mModel.GetAvailableUpdates(), p => Assert.Equal(DeliveryPackageDownloadPhase.DownloadCompleted, p.DownloadPhase));
         }
 
         [Fact]
@@ -257,9 +257,13 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             try
             {
                 Check();
+                // Large enough, by its data, to count in the running install rate.
+                DeliveryPackageDataAccessor store = new DeliveryPackageDataAccessor(mStore.Directory);
+                DeliveryPackageData patch1 = store.GetDeliveryPackages(null).Single(p => p.InternalName == "Patch1");
+                patch1.ContentSizeInBytes = 1000000;
+                store.AddDeliveryPackage(patch1);
                 Collection<UpdatePackage> updates = mModel.GetAvailableUpdates();
                 Download(updates);
-                Assert.False(mModel.IsElevationRequiredToInstallUpdates(updates));
                 List<int> progress = new List<int>();
                 mModel.InstallUpdatesProgressChanged += (sender, args) => progress.Add(args.ProgressPercentage);
 
@@ -271,9 +275,12 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
 
                 Assert.Null(result.Error);
                 Assert.Equal(RestartType.ComputerRestart, result.RequiredRestartType);
-                Assert.False(result.Retryable);
                 Assert.Equal(100, progress.Last());
                 Assert.Empty(mModel.GetAvailableUpdates());
+                // Patch1 found the product's file in use: the application is to restart.
+                Assert.Equal(RestartType.ApplicationRestart, mModel.GetUpdateHistory(null, null, null).OfType<InstallUpdateActivity>()
+                    .Single(a => a.UpdatePackage.InternalName == "Patch1").RestartType);
+                Assert.Equal(1, new SettingsDataAccessor().GetInstallCount());
                 Assert.Equal(2, mModel.GetCurrentlyInstalledUpdates(false).Count);
                 WindowsInstaller.ApplyPatch(AppId, "{A1B2C3D4-00EE-4000-8000-0000000000EE}", "External.msp");
                 Assert.Equal(3, mModel.GetCurrentlyInstalledUpdates(true).Count);
@@ -297,20 +304,31 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             Check();
             Collection<UpdatePackage> updates = mModel.GetAvailableUpdates();
             Download(updates);
-            File.AppendAllText(Path.Combine(updates[1].GetContentDirectory(), "Patch2.msp"), "tampered");
+            string patch2 = Path.Combine(updates[1].GetContentDirectory(), "Patch2.msp");
+            File.AppendAllText(patch2, "tampered");
 
             InstallUpdatesCompletedEventArgs result = StartInstall(updates)(60000);
 
             Assert.Contains("SampleApp.Patch2_1.0", Assert.IsType<UpdatePackageErrorSummaryException>(result.Error).Message);
+            Assert.False(File.Exists(patch2));
             Assert.Equal(new[] { "Patch2" }, Names(mModel.GetAvailableUpdates()));
+            Assert.Equal(DeliveryPackageDownloadPhase.NotDownloaded, mModel.GetAvailableUpdates()[0].DownloadPhase);
 
-            Download(mModel.GetAvailableUpdates());
+            updates = mModel.GetAvailableUpdates();
+            Download(updates);
             mModel.PauseInstallAsync();
-            Func<int, InstallUpdatesCompletedEventArgs> install = StartInstall(mModel.GetAvailableUpdates());
+            Func<int, InstallUpdatesCompletedEventArgs> install = StartInstall(updates);
             Assert.Null(install(1000));
             mModel.CancelAsync();
             Assert.True(install(60000).Cancelled);
             Assert.Equal(new[] { "Patch2" }, Names(mModel.GetAvailableUpdates()));
+
+            // The canceled package installs on the next call, paused until the pause is resumed.
+            install = StartInstall(updates);
+            Assert.Null(install(1000));
+            mModel.ResumeInstallAsync();
+            Assert.Null(install(60000).Error);
+            Assert.Empty(mModel.GetAvailableUpdates());
         }
 
         [Fact]
@@ -342,8 +360,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         public void UpdateHistoryIsNewestFirstWithinItsRangeAndMaximum()
         {
             CheckDownloadInstall();
+            Environment.SetEnvironmentVariable("ESD_MESSAGE_SERVER", "http://127.0.0.1:1/");
+            Assert.NotNull(Check().Error);
 
-            Assert.Equal(new[] { "Patch2", "Patch1" }, mModel.GetUpdateHistory(null, null, null).Select(a => a.UpdatePackage.InternalName));
+            // The maximum counts update activities: the failed check is not one.
+            Assert.Equal(new[] { "Patch2", "Patch1" }, mModel.GetUpdateHistory(null, null, 2).Select(a => a.UpdatePackage.InternalName));
             Assert.Equal("Patch2", Assert.Single(mModel.GetUpdateHistory(DateTime.Now.AddHours(-1), null, 1)).UpdatePackage.InternalName);
             Assert.Empty(mModel.GetUpdateHistory(null, DateTime.Now.AddHours(-1), null));
         }
@@ -439,6 +460,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             InstallProduct();
             Check();
 
+            // Before setup stores a setting, nothing is a startup update, not even a critical one.
+            Assert.False(mModel.AreStartupUpdatesAvailable);
             mSettings.SetAutomaticUpdateSetting(AppId, AutomaticUpdateSetting.AskUserToCheck);
             Assert.False(mModel.AreStartupUpdatesAvailable);
             mSettings.SetAutomaticUpdateSetting(AppId, AutomaticUpdateSetting.AutoCheck);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -95,21 +94,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         }
 
         [Fact]
-        public void ConstructorsKeepWhatTheyAreGiven()
-        {
-            UpdateManagerUX ux = new UpdateManagerUX(TestStore.ApplicationId);
-            Assert.Equal(TestStore.ApplicationId, ux.ApplicationId);
-            Assert.Null(ux.ComponentIds);
-            Assert.False(ux.ExcludeApplication);
-
-            StringCollection ids = new StringCollection { "Reports" };
-            ux = new UpdateManagerUX(TestStore.ApplicationId, ids, true);
-            ids.Add("Payroll");
-            Assert.Equal(new[] { "Reports" }, ux.ComponentIds);
-            Assert.True(ux.ExcludeApplication);
-        }
-
-        [Fact]
         public void StaticConstructorTrustsHostAndUpdaterOnlyWhenEnhancedSecurityIsOn()
         {
             System.IO.Directory.CreateDirectory(mStore.Directory);
@@ -148,7 +132,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             DateTime before = DateTime.Now.AddSeconds(-1);
             AskUserCheckForUpdatesDialog dialog = new UpdateManagerUX(TestStore.ApplicationId).CreateAskUserCheckForUpdatesDialog();
 
-            Assert.Equal(DialogResult.Yes, ShowAndClick(dialog, delegate { Find<Button>(dialog, "yesButton").PerformClick(); }));
+            // Enter presses the focused button: Yes.
+            Assert.Equal(DialogResult.Yes, ShowAndClick(dialog, delegate { ((Button)dialog.ActiveControl).PerformClick(); }));
             Assert.Equal(DialogResult.Yes, dialog.DialogData.DialogResult);
             Assert.True(DataAccessor().GetLastCheckForUpdatesReminder(TestStore.ApplicationId) >= before);
         }
@@ -161,8 +146,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             RemindUserCheckForUpdatesDialog dialog = new UpdateManagerUX(TestStore.ApplicationId).CreateRemindUserCheckForUpdatesDialog();
             Assert.Contains("never been checked", Find<Label>(dialog, "reminderLabel").Text);
 
-            Assert.Equal(DialogResult.No, ShowAndClick(dialog, delegate { Find<Button>(dialog, "laterButton").PerformClick(); }));
-            Assert.Equal(DialogResult.No, dialog.DialogData.DialogResult);
+            // Enter presses the focused button: Check now.
+            Assert.Equal(DialogResult.Yes, ShowAndClick(dialog, delegate { ((Button)dialog.ActiveControl).PerformClick(); }));
+            Assert.Equal(DialogResult.Yes, dialog.DialogData.DialogResult);
             Assert.True(DataAccessor().GetLastCheckForUpdatesReminder(TestStore.ApplicationId) >= before);
         }
 
@@ -174,6 +160,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
                 ListView list = Find<ListView>(shown, "updateList");
                 Assert.Equal(new[] { "SampleApp 1.0 Patch1", "SampleApp 1.0 Patch2" }, list.Items.Cast<ListViewItem>().Select(item => item.Text));
                 Assert.Equal(new[] { "Critical", "Recommended" }, list.Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
+                DataAccessor().SetAutomaticUpdateSetting(TestStore.ApplicationId, AutomaticUpdateSetting.AutoCheck);
                 Assert.True(new UpdateManagerUX(TestStore.ApplicationId).AreStartupUpdatesAvailable);
             });
             Assert.Contains("installed. Restart the computer", Find<Label>(dialog, "statusLabel").Text);

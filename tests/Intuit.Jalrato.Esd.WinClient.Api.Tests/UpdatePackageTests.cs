@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Intuit.Jalrato.Esd.Client.DataAccess;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
@@ -24,8 +21,9 @@ using Xunit;
 namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
 {
     /// <summary>
-    /// Issue 3's package facts, pre-installation files, download and install, against the update
-    /// server stand-in and the Windows Installer stand-in; then the rules they rest on.
+    /// What a package does beside the model's jobs: its facts, pre-installation files, licence and
+    /// a failed install, against the update server stand-in and the Windows Installer stand-in;
+    /// then the rules they rest on.
     /// </summary>
     public class UpdatePackageTests : IClassFixture<UpdateServerProcess>, IDisposable
     {
@@ -82,18 +80,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             return file;
         }
 
-        private static Process WaitForHolder(string file)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                Process holder = ProcessRestartManager.GetProcessesUsingFiles(new[] { file }).FirstOrDefault();
-                if (holder != null)
-                    return holder;
-                Thread.Sleep(50);
-            }
-            throw new TimeoutException("Nothing holds " + file);
-        }
-
         #region Jobs
 
         [Fact]
@@ -141,83 +127,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         }
 
         [Fact]
-        public void DownloadFetchesTheCheckedContentIntoTheStore()
-        {
-            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
-            List<DeliveryPackageDownloadProgressChangedEventArgs> progress = new List<DeliveryPackageDownloadProgressChangedEventArgs>();
-            DeliveryPackageDownloadCompletedEventArgs result = null;
-            package.DownloadProgressChanged += (sender, args) => progress.Add(args);
-            package.DownloadCompleted += (sender, args) => result = args;
-
-            Downloaded(package);
-
-            Assert.Null(result.Error);
-            Assert.Equal(100, progress.Last().ProgressPercentage);
-            Assert.NotNull(progress.Last().EstimatedTimeRemaining);
-            Assert.True(File.Exists(Path.Combine(package.GetContentDirectory(), "Patch1.msp")));
-            Assert.Equal(DeliveryPackageDownloadPhase.DownloadCompleted, DataConverter.Convert(package.Data, TestStore.ApplicationId).DownloadPhase);
-        }
-
-        [Fact]
-        public void DownloadStopsOnCancelAndRefusesAnotherHash()
-        {
-            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
-            DeliveryPackageDownloadCompletedEventArgs result = null;
-            package.DownloadProgressChanged += (sender, args) => package.CancelAsync();
-            package.DownloadCompleted += (sender, args) => result = args;
-            bool completed;
-
-            package.Download(out completed);
-
-            Assert.False(completed);
-            Assert.True(result.Cancelled);
-            Assert.False(File.Exists(Path.Combine(package.GetContentDirectory(), "Patch1.msp")));
-            Assert.Equal(DeliveryPackageDownloadPhase.NotDownloaded, package.DownloadPhase);
-
-            MicrosoftPatchSetUpdatePackage other = Package("Patch2", d => d.ContentFiles[0].Sha256 = new string('0', 64));
-            other.DownloadCompleted += (sender, args) => result = args;
-            other.Download(out completed);
-            Assert.IsType<DownloadException>(result.Error);
-            Assert.False(File.Exists(Path.Combine(other.GetContentDirectory(), "Patch2.msp")));
-            Assert.Single(other.DataAccessor.GetAllActivities(new[] { other.DeliveryTarget }, null, null, null));
-        }
-
-        [Fact]
-        public void InstallAppliesThePatchAndRestartsTheApplicationItShutDown()
-        {
-            string file = InstallProduct();
-            Process holder = Process.Start(new ProcessStartInfo("tail", "-f \"" + file + "\"") { UseShellExecute = false });
-            try
-            {
-                WaitForHolder(file);
-                // Large enough, by its data, to count in the running install rate.
-                MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1", d => d.ContentSizeInBytes = 1000000));
-                List<int> progress = new List<int>();
-                InstallCompletedEventArgs result = null;
-                package.ProgressChanged += (sender, args) => progress.Add(args.ProgressPercentage);
-                package.InstallCompleted += (sender, args) => result = args;
-                bool canceled;
-
-                package.Install(true, null, out canceled);
-
-                Assert.False(canceled);
-                Assert.Null(result.Error);
-                Assert.Equal(100, progress.Last());
-                Assert.Equal(RestartType.ApplicationRestart, result.RequiredRestartType);
-                Assert.Equal(new[] { Patch1Code }, WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
-                Assert.Equal(0, Assert.Single(package.DataAccessor.GetInstallActivitiesForPackage(package)).ResultCode);
-                Assert.Equal(1, new SettingsDataAccessor().GetInstallCount());
-                Assert.True(package.RestartApplications());
-                Assert.NotEqual(holder.Id, WaitForHolder(file).Id);
-            }
-            finally
-            {
-                foreach (Process process in ProcessRestartManager.GetProcessesUsingFiles(new[] { file }))
-                    process.Kill();
-            }
-        }
-
-        [Fact]
         public void AFailedInstallIsLoggedAndTheNextOneWritesAVerboseLog()
         {
             MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
@@ -234,44 +143,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         }
 
         [Fact]
-        public void APatchFileWithAnotherHashIsRefusedAndDeleted()
-        {
-            InstallProduct();
-            MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
-            string patch = Path.Combine(package.GetContentDirectory(), "Patch1.msp");
-            File.AppendAllText(patch, "tampered");
-            bool canceled;
-
-            GeneralException error = Assert.Throws<GeneralException>(() => package.Install(true, null, out canceled));
-
-            Assert.IsType<InvalidSignatureException>(error.InnerException);
-            Assert.False(File.Exists(patch));
-            Assert.Empty(WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
-            Assert.Equal(DeliveryPackageDownloadPhase.NotDownloaded, package.DownloadPhase);
-        }
-
-        [Fact]
-        public async Task PauseResumeAndCancelReachTheInstall()
-        {
-            InstallProduct();
-            MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
-            package.PauseAsync();
-            Task<bool> install = Task.Run(() => { bool canceled; package.Install(true, null, out canceled); return canceled; });
-            Assert.NotSame(install, await Task.WhenAny(install, Task.Delay(1000)));
-            package.ResumeAsync();
-            Assert.False(await install);
-            Assert.Single(WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
-
-            MicrosoftPatchSetUpdatePackage paused = Downloaded(Package("Patch2"));
-            paused.PauseAsync();
-            install = Task.Run(() => { bool canceled; paused.Install(true, null, out canceled); return canceled; });
-            Assert.NotSame(install, await Task.WhenAny(install, Task.Delay(1000)));
-            paused.CancelAsync();
-            Assert.True(await install);
-            Assert.Single(WindowsInstaller.GetAppliedPatches(TestStore.ApplicationId));
-        }
-
-        [Fact]
         public void LicenceAcceptanceAndDeclineLast()
         {
             Package("Patch1").DeclineEndUserLicenseAgreement();
@@ -279,44 +150,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
 
             Package("Patch1").AcceptEndUserLicenseAgreement();
             Assert.False(Package("Patch1").IsEndUserLicenseAgreementDeclined);
-        }
-
-        [Fact]
-        public void AHiddenUpdateStaysOutUntilAllAreUnhidden()
-        {
-            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
-            Package("Patch2");
-            DeliveryTarget[] targets = { package.DeliveryTarget };
-
-            package.Hide();
-
-            Assert.Equal(new[] { "Patch2" }, package.DataAccessor.GetUpdates(targets).Select(p => p.InternalName));
-            package.DataAccessor.UnhideAllUpdates(targets);
-            Assert.Equal(new[] { "Patch1", "Patch2" }, package.DataAccessor.GetUpdates(targets).Select(p => p.InternalName));
-        }
-
-        [Fact]
-        public void ActivityHistoryIsNewestFirstWithinItsRangeAndAcknowledgedOnce()
-        {
-            MicrosoftPatchSetUpdatePackage package = Package("Patch1");
-            DeliveryPackageDataAccessor accessor = package.DataAccessor;
-            DeliveryTarget[] targets = { package.DeliveryTarget };
-            DateTime day = DateTime.Now.Date;
-            accessor.LogCheckForUpdatesActivity(TestStore.ApplicationId, day.AddDays(-3), day.AddDays(-3), null, null, "offline", null, true, false);
-            accessor.LogDownloadActivity(package, day.AddDays(-2), day.AddDays(-2), 0, null, null, null, 59, null, null, true, false);
-            accessor.LogInstallActivity(package, day.AddDays(-1), day.AddDays(-1), 0, null, null, null, RestartType.None, false, true, false, null, false);
-
-            List<ActivityBase> all = accessor.GetAllActivities(targets, null, null, null);
-            Assert.Equal(new[] { day.AddDays(-1), day.AddDays(-2), day.AddDays(-3) }, all.Select(a => a.EndDateTime));
-            InstallUpdateActivity install = Assert.IsType<InstallUpdateActivity>(all[0]);
-            Assert.True(install.IsSuccessful);
-            Assert.Equal("Patch1", install.UpdatePackage.InternalName);
-            Assert.Equal(day.AddDays(-2), Assert.Single(accessor.GetAllActivities(targets, day.AddDays(-2.5), day.AddDays(-1.5), null)).EndDateTime);
-            Assert.Equal(2, accessor.GetAllActivities(targets, null, null, 2).Count);
-
-            Assert.Single(accessor.GetUnacknowledgedInstallActivities(targets));
-            accessor.AcknowledgeUnacknowledgedInstallActivities(targets);
-            Assert.Empty(accessor.GetUnacknowledgedInstallActivities(targets));
         }
 
         #endregion

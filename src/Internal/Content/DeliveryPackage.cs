@@ -170,16 +170,17 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                     new List<FileGroup> { new FileGroup(GetContentDirectory(), mData.ContentFiles) });
                 fileManager.DownloadProgressChanged += (sender, args) => DownloadProgressChanged?.Invoke(this,
                     new DeliveryPackageDownloadProgressChangedEventArgs(args.ProgressPercentage, args.EstimatedTimeRemaining));
-                if (SetOnCancelAsync(fileManager.CancelAsync))
+                try
                 {
-                    try
+                    if (SetOnCancelAsync(fileManager.CancelAsync))
                     {
                         fileManager.DownloadFileGroupsUsingHttpClient(out canceled);
                     }
-                    finally
-                    {
-                        SetOnCancelAsync(null);
-                    }
+                }
+                finally
+                {
+                    // Ends the cancel request too, so it stops this download alone.
+                    SetOnCancelAsync(null);
                 }
                 if (!canceled)
                 {
@@ -240,7 +241,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
         }
 
         /// <summary>
-        /// Sets the hook that <see cref="CancelAsync"/> forwards to; null clears it.
+        /// Sets the hook that <see cref="CancelAsync"/> forwards to; null clears it and ends the
+        /// cancel request, as the operation that the request reached is over.
         /// </summary>
         /// <returns>False, and nothing is set, when a cancel was already requested.</returns>
         internal bool SetOnCancelAsync(GenericEventHandler handler)
@@ -252,6 +254,10 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                     return false;
                 }
                 mOnCancelAsync = handler;
+                if (handler == null)
+                {
+                    mCancelRequested = false;
+                }
                 return true;
             }
         }

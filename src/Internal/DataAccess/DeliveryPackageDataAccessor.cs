@@ -148,13 +148,14 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
         /// </summary>
         /// <param name="startDateTime">null: from the first.</param>
         /// <param name="endDateTime">null: until now.</param>
-        /// <param name="maxActivities">null: all.</param>
+        /// <param name="maxActivities">The most update activities (downloads and installs) to
+        /// return, the checks for updates among them aside; null: all.</param>
         internal List<ActivityBase> GetAllActivities(DeliveryTarget[] targets, DateTime? startDateTime,
             DateTime? endDateTime, int? maxActivities)
         {
             List<object> parameters = new List<object>(ChannelParameters(targets));
             parameters.AddRange(new object[] { "@applicationId", targets.OfType<ApplicationDescriptor>().Select(a => a.ApplicationId).FirstOrDefault(),
-                "@end", (endDateTime ?? DateTime.Now).ToUniversalTime(), "@max", maxActivities ?? Int32.MaxValue });
+                "@end", (endDateTime ?? DateTime.Now).ToUniversalTime() });
             string condition = "(a.ChannelId IN (" + ChannelList(targets) + ")" +
                 " OR (a.ChannelId IS NULL AND a.ApplicationId = @applicationId)) AND a.EndDateTime <= @end";
             if (startDateTime.HasValue)
@@ -163,7 +164,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                 parameters.AddRange(new object[] { "@start", startDateTime.Value.ToUniversalTime() });
             }
 
-            return ToActivities(Read(ActivityQuery(condition) + " LIMIT @max;", parameters.ToArray()));
+            int updatesLeft = maxActivities ?? Int32.MaxValue;
+            return ToActivities(Read(ActivityQuery(condition) + ";", parameters.ToArray()))
+                .TakeWhile(activity => (updatesLeft -= activity is UpdateActivity ? 1 : 0) >= 0).ToList();
         }
 
         /// <summary>

@@ -342,8 +342,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                         object componentDeliveryTargetId = mPersistenceHelper.ExecuteScalar(command);
 
-                        // Only the DeliveryTarget row is deleted here; the Component row pointing
-                        // at it is not touched by this statement.
+                        // Deleting the DeliveryTarget row deletes the Component row pointing
+                        // at it (ON DELETE CASCADE in the schema).
                         command.CommandText =
                             "DELETE FROM DeliveryTarget" +
                             " WHERE Id = " + componentDeliveryTargetId.ToString() + ";";
@@ -1146,14 +1146,14 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
             object result = mPersistenceHelper.ExecuteNonTransactedScalar(sql);
 
-            // Parsing ignores case. A NULL column is treated as Disabled, not as an error.
+            // Parsing ignores case. A NULL column is treated as Unknown (no setting stored yet), not as an error.
             if (result != null)
             {
                 return (AutomaticUpdateSetting)Enum.Parse(typeof(AutomaticUpdateSetting), (string)result, true);
             }
             else
             {
-                return AutomaticUpdateSetting.Disabled;
+                return AutomaticUpdateSetting.Unknown;
             }
         }
 

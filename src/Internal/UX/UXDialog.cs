@@ -155,7 +155,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.UX
             foreach (UpdateActivity activity in activities)
             {
                 string title = activity.UpdatePackage != null ? activity.UpdatePackage.DisplayTitle : "Windows Installer patch";
-                string result = activity.IsSuccessful ? "Succeeded" : activity.ResultCode == null ? "" : "Failed";
+                string result = activity.IsSuccessful ? "Succeeded" : "Failed";
                 string kind = activity is InstallUpdateActivity ? "Install" : "Download";
                 list.Items.Add(new ListViewItem(new string[] { activity.EndDateTime.ToString("g"), title, kind, result }));
             }

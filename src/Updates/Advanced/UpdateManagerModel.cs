@@ -1357,7 +1357,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
             // toReturn is filled by the DownloadCompleted handler while Download runs. If Download
             // returns without raising that event and without throwing, null is returned.
             DeliveryPackageDownloadCompletedEventArgs toReturn = null;
-            package.DownloadProgressChanged += delegate( object sender, DeliveryPackageDownloadProgressChangedEventArgs args )
+            EventHandler<DeliveryPackageDownloadProgressChangedEventArgs> progress = delegate( object sender, DeliveryPackageDownloadProgressChangedEventArgs args )
             {
                 // The package's percentage is scaled to this package's share of the overall bar.
                 // For example, a segment of 40 at 50 percent adds 20 to overallProgress.
@@ -1366,6 +1366,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
                     currentProgress + overallProgress, args.EstimatedTimeRemaining);
                 asyncOp.Post(OnDownloadUpdatesProgressChangedEvent, de);
             };
+            package.DownloadProgressChanged += progress;
 
             package.DownloadCompleted += delegate( object sender, DeliveryPackageDownloadCompletedEventArgs args )
             {
@@ -1401,6 +1402,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
             {
                 mLog.Error("Failed to download " + package.GetUniqueId(), ex);
                 toReturn = new DeliveryPackageDownloadCompletedEventArgs(ex, false);
+            }
+            finally
+            {
+                // The handler posts to this operation only; a later one on the package adds its own.
+                package.DownloadProgressChanged -= progress;
             }
 
             return toReturn;
@@ -2664,7 +2670,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
             IWin32Window ownerWindow )
 		{
 			InstallCompletedEventArgs toReturn = null;
-			installer.ProgressChanged += delegate( object sender, InstallProgressChangedEventArgs args )
+			EventHandler<InstallProgressChangedEventArgs> progress = delegate( object sender, InstallProgressChangedEventArgs args )
 			{
 				// This is the same segment scaling as in download progress. For example, a segment
 				// of 33 at 60 percent adds 19 after truncation.
@@ -2673,6 +2679,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 					currentProgress + overallProgress, null, args.WaitingForInstallerService );
 				asyncOp.Post( OnInstallUpdatesProgressChangedEvent, ie );
 			};
+			installer.ProgressChanged += progress;
 
 			installer.InstallCompleted += delegate( object sender, InstallCompletedEventArgs args )
 			{
@@ -2729,6 +2736,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
                 // is kept instead of the exception.
                 if ( null == toReturn )
 				    toReturn = new InstallCompletedEventArgs(ex, /* cancelled */ false, RestartType.None, /* retryable */ false);
+			}
+			finally
+			{
+				// The handler posts to this operation only; a later one on the package adds its own.
+				installer.ProgressChanged -= progress;
 			}
 
 			return toReturn;

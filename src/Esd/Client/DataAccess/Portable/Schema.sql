@@ -39,7 +39,8 @@ CREATE TABLE Application (
     MessageServer TEXT NULL,
     MetricsServer TEXT NULL,
     PermitDiagnosticDataUpload TINYINT(1) NOT NULL DEFAULT 0,
-    RemindMeLaterDate DATETIME NULL
+    RemindMeLaterDate DATETIME NULL,
+    FOREIGN KEY (DeliveryTargetId) REFERENCES DeliveryTarget (Id) ON DELETE CASCADE
 ) ENGINE=InnoDB;
 
 CREATE TABLE Component (
@@ -47,7 +48,8 @@ CREATE TABLE Component (
     ApplicationId NVARCHAR(255) NOT NULL,
     ComponentId NVARCHAR(255) NOT NULL,
     Enabled TINYINT(1) NOT NULL DEFAULT 1,
-    AutomaticUpdateSetting NVARCHAR(64) NULL
+    AutomaticUpdateSetting NVARCHAR(64) NULL,
+    FOREIGN KEY (DeliveryTargetId) REFERENCES DeliveryTarget (Id) ON DELETE CASCADE
 ) ENGINE=InnoDB;
 
 CREATE TABLE UXSettings (
@@ -70,7 +72,8 @@ CREATE TABLE UXSettings (
     UpdatesByMailPhoneNumber NVARCHAR(64),
     SupportedAutomaticUpdateSettings NVARCHAR(255),
     HighlightColor NVARCHAR(64),
-    MaxDaysBetweenServerChecks INT NULL
+    MaxDaysBetweenServerChecks INT NULL,
+    FOREIGN KEY (ApplicationId) REFERENCES Application (Id) ON DELETE CASCADE
 ) ENGINE=InnoDB;
 
 CREATE TABLE ReporterSettings (
@@ -80,7 +83,8 @@ CREATE TABLE ReporterSettings (
     DiagnosticsReporterDestination TEXT,
     DiagnosticsReporterAlternateDestination TEXT,
     ProductName NVARCHAR(255),
-    Version NVARCHAR(64)
+    Version NVARCHAR(64),
+    FOREIGN KEY (ApplicationId) REFERENCES Application (Id) ON DELETE CASCADE
 ) ENGINE=InnoDB;
 
 CREATE TABLE State (
