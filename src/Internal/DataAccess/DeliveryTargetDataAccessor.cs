@@ -1146,7 +1146,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
             object result = mPersistenceHelper.ExecuteNonTransactedScalar(sql);
 
-            // Parsing ignores case. A NULL column is treated as Unknown (no setting stored yet), not as an error.
+            // Parsing ignores case. A NULL column (no setting stored yet) is Unknown, not an error.
             if (result != null)
             {
                 return (AutomaticUpdateSetting)Enum.Parse(typeof(AutomaticUpdateSetting), (string)result, true);
