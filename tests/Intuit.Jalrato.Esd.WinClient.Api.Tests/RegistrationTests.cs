@@ -76,19 +76,22 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void UnregisterThenRegisterAgain()
         {
-            TestStore.Register(Component("Reports", "1.0"));
+            TestStore.Register("0.9", Component("Reports", "1.0"), Component("Payroll", "2.0"));
             ApplicationDescriptor.Unregister(TestStore.ApplicationId);
 
             Assert.False(ApplicationDescriptor.IsRegistered(TestStore.ApplicationId));
             Assert.False(ComponentDescriptor.IsRegistered(TestStore.ApplicationId, "Reports"));
             Assert.Throws<ApplicationNotRegisteredException>(() => ApplicationDescriptor.FromDatabase(TestStore.ApplicationId));
 
-            ApplicationDescriptor application = TestStore.Register(Component("Reports", "1.0"));
+            // A newer version without Payroll, then Payroll added back.
+            TestStore.Register(Component("Reports", "1.0"));
+            ApplicationDescriptor application = TestStore.Register(Component("Reports", "1.0"), Component("Payroll", "2.0"));
             application.DisplayName = "Sample App 2";
             application.Register();
             Assert.True(ApplicationDescriptor.IsRegistered(TestStore.ApplicationId));
-            Assert.True(ComponentDescriptor.IsRegistered(TestStore.ApplicationId, "Reports"));
+            Assert.True(ComponentDescriptor.IsRegistered(TestStore.ApplicationId, "Payroll"));
             Assert.Equal("Sample App 2", ApplicationDescriptor.FromDatabase(TestStore.ApplicationId).DisplayName);
+            Assert.Equal("1.0", ApplicationDescriptor.FromDatabase(TestStore.ApplicationId).Version);
 
             // The reinstalled application checks for updates.
             Environment.SetEnvironmentVariable("ESD_MESSAGE_SERVER", mServer.Uri.ToString());

@@ -29,8 +29,13 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         /// </summary>
         public static ApplicationDescriptor Register(params ComponentDescriptor[] components)
         {
+            return Register("1.0", components);
+        }
+
+        public static ApplicationDescriptor Register(string version, params ComponentDescriptor[] components)
+        {
             ApplicationDescriptor application = new ApplicationDescriptor();
-            application.Initialize(ApplicationId, "CTG", "SampleApp", "Sample App", "1.0",
+            application.Initialize(ApplicationId, "CTG", "SampleApp", "Sample App", version,
                 new ReporterSettingsDescriptor(new ProblemReporterSettingsDescriptor("http://problems/", null), null, "Sample", "1.0"));
             UXSettingsDescriptor ux = new UXSettingsDescriptor();
             ux.SetRecommendedAutomaticUpdateSetting(AutomaticUpdateSetting.AutoCheck);

@@ -119,6 +119,20 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                 mPersistenceHelper.ExecuteNonQuery(command);
 
+                // Then delete the unregistered records left by this application ID in another
+                // version, and those of its components, which this registration may leave out.
+                // The rows that point at them go with them (ON DELETE CASCADE in the schema).
+
+                command.CommandText =
+                    "DELETE FROM DeliveryTarget" +
+                    " WHERE Unregistered = 1" +
+                    " AND (Id IN (SELECT DeliveryTargetId FROM Application WHERE ApplicationId = @applicationId)" +
+                    " OR Id IN (SELECT DeliveryTargetId FROM Component WHERE ApplicationId = @applicationId));";
+                PersistenceHelper.AddParameter(command, "@applicationId", applicationDescriptor.ApplicationId);
+
+                mPersistenceHelper.ExecuteNonQuery(command);
+                command.Parameters.Clear();
+
                 // Create a new record
 
                 command.CommandText =
@@ -400,8 +414,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                         }
                     }
 
-                    // The component is not registered yet. Unlike RegisterDeliveryTarget, no
-                    // leftover unregistered row is deleted first.
+                    // The component is not registered yet. No leftover unregistered row is
+                    // deleted here; RegisterDeliveryTarget deletes those of an application.
                     if (!found)
                     {
                         AutomaticUpdateSetting? componentAutomaticUpdateSetting = componentDescriptor.AutomaticUpdateSetting;
@@ -466,8 +480,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
             using (DbTransaction transaction = connection.BeginTransaction())
             {
                 // Unregistering keeps every row and only sets the Unregistered flag. The next
-                // RegisterDeliveryTarget with the same Domain/Name/Version deletes the flagged
-                // rows. An unknown application ID returns without changing anything.
+                // RegisterDeliveryTarget of this application ID deletes the flagged rows. An
+                // unknown application ID returns without changing anything.
                 string deliveryTargetId = FindDeliveryTargetRecordIdByApplicationId(connection, applicationId);
 
                 if (deliveryTargetId == null)
