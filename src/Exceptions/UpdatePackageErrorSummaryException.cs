@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 
 namespace Intuit.Jalrato.Esd.WinClient.Api.Exceptions
 {
@@ -10,10 +9,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Exceptions
     [Serializable()]
     public class UpdatePackageErrorSummaryException : BaseException
     {
-        private UpdatePackageErrorSummaryException(string message, List<UpdatePackageError> errors)
-            : base(message, errors[0].Error)
+        private UpdatePackageErrorSummaryException(string message, Exception inner)
+            : base(message, inner)
         {
-            mErrors = new ReadOnlyCollection<UpdatePackageError>(errors);
         }
 
         /// <summary>
@@ -24,17 +22,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Exceptions
         internal static Exception CreateException(string message, List<UpdatePackageError> errors)
         {
             List<string> failures = errors.ConvertAll(e => e.UpdatePackageUniqueId + ": " + e.Error.Message);
-            return new UpdatePackageErrorSummaryException(message + " (" + string.Join("; ", failures) + ")", errors);
-        }
-
-        private ReadOnlyCollection<UpdatePackageError> mErrors;
-
-        /// <summary>
-        /// The failed packages, each with its error; the first error is the inner exception.
-        /// </summary>
-        public ReadOnlyCollection<UpdatePackageError> Errors
-        {
-            get { return mErrors; }
+            return new UpdatePackageErrorSummaryException(message + " (" + string.Join("; ", failures) + ")", errors[0].Error);
         }
     }
 }

@@ -29,7 +29,6 @@ namespace Intuit.Jalrato.Esd.Stubs.UpdateServer
     internal static class Program
     {
         private const string PackageFileName = "package.xml";
-        private static readonly DateTime mStartTime = DateTime.UtcNow;
         private static string mPublication;
         private static string mUploads;
         private static int mUploadCount;
@@ -97,7 +96,8 @@ namespace Intuit.Jalrato.Esd.Stubs.UpdateServer
             {
                 string[] channels = Split(request.QueryString["channels"]);
                 string[] have = Split(request.QueryString["have"]);
-                response.AddHeader("X-Last-Server-Check", mStartTime.ToString("o", CultureInfo.InvariantCulture));
+                // The publication is read on each request, so the last check is now.
+                response.AddHeader("X-Last-Server-Check", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
                 WriteXml(response, LoadPackages().Where(p => channels.Contains(p.ChannelId) && false == have.Contains(p.GetUniqueId())));
             }
             else if (request.HttpMethod == "GET" && path.StartsWith("/content/", StringComparison.Ordinal))

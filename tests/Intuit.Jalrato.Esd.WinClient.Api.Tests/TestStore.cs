@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
+using Intuit.Jalrato.Esd.Stubs.Windows;
 using Intuit.Jalrato.Esd.WinClient.Api;
 using Intuit.Jalrato.Esd.WinClient.Api.Configuration;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
@@ -43,6 +44,17 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             application.SetComponents(new Collection<ComponentDescriptor>(components));
             application.Register();
             return application;
+        }
+
+        /// <summary>
+        /// Installs the sample application's product, with one file, in the Windows Installer stand-in.
+        /// </summary>
+        public string InstallProduct()
+        {
+            string file = Path.Combine(Directory, "SampleApp.exe");
+            File.WriteAllText(file, "");
+            WindowsInstaller.InstallProduct(ApplicationId, "Sample App", new[] { file });
+            return file;
         }
 
         /// <summary>

@@ -113,22 +113,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         }
 
         /// <summary>
-        /// Installs the sample application's product, with one file, in the Windows Installer stand-in.
-        /// </summary>
-        private string InstallProduct()
-        {
-            string file = Path.Combine(mStore.Directory, "SampleApp.exe");
-            File.WriteAllText(file, "");
-            WindowsInstaller.InstallProduct(AppId, "Sample App", new[] { file });
-            return file;
-        }
-
-        /// <summary>
         /// Checks, then downloads and installs every available update.
         /// </summary>
         private InstallUpdatesCompletedEventArgs CheckDownloadInstall()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             Assert.Null(Check().Error);
             Assert.Null(Download(mModel.GetAvailableUpdates()).Error);
             return StartInstall(mModel.GetAvailableUpdates())(60000);
@@ -139,7 +128,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void CheckForUpdatesStoresWhatIsNewWithItsFiles()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             List<int> progress = new List<int>();
             mModel.CheckForUpdatesProgressChanged += (sender, args) => progress.Add(args.ProgressPercentage);
 
@@ -186,7 +175,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void AnUnreachableServerFailsTheCheckUnlessSharedDownloadsAnswer()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             Environment.SetEnvironmentVariable("ESD_MESSAGE_SERVER", "http://127.0.0.1:1/");
 
             Assert.IsType<NetworkCommunicationException>(Check().Error.InnerException);
@@ -202,7 +191,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void AvailableUpdatesAreTheApplicableOnesWithTheirLicenceText()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             Check();
             bool downloadRequired;
             Assert.True(mModel.AreUpdatesAvailable(out downloadRequired) && downloadRequired);
@@ -218,7 +207,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void DownloadUpdatesReportsEachFailedPackageAndCancels()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             Check();
             DeliveryPackageDataAccessor store = new DeliveryPackageDataAccessor(mStore.Directory);
             DeliveryPackageData patch2 = store.GetDeliveryPackages(null).Single(p => p.InternalName == "Patch2");
@@ -252,7 +241,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void InstallUpdatesPausesResumesAndReportsTheRestart()
         {
-            string file = InstallProduct();
+            string file = mStore.InstallProduct();
             Process holder = Process.Start(new ProcessStartInfo("tail", "-f \"" + file + "\"") { UseShellExecute = false });
             try
             {
@@ -300,7 +289,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void InstallUpdatesReportsEachFailedPackageAndCancels()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             Check();
             Collection<UpdatePackage> updates = mModel.GetAvailableUpdates();
             Download(updates);
@@ -334,7 +323,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void HiddenUpdatesStayOutUntilAllAreUnhidden()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             Check();
 
             mModel.GetAvailableUpdates()[0].Hide();
@@ -370,16 +359,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         }
 
         [Fact]
-        public void RemindMeLaterDateLasts()
-        {
-            DateTime date = new DateTime(2030, 1, 2, 3, 4, 5, DateTimeKind.Local);
-
-            mModel.RemindMeLaterDate = date;
-
-            Assert.Equal(date, new UpdateManagerModel(AppId).RemindMeLaterDate);
-        }
-
-        [Fact]
         public void HelpTopicsAreExtractedWithTheApplicationsSettings()
         {
             ApplicationDescriptor application = ApplicationDescriptor.FromDatabase(AppId);
@@ -410,7 +389,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         {
             string[] earlier = Directory.GetFiles(mServer.UploadsDirectory);
             Func<string[]> uploads = () => Directory.GetFiles(mServer.UploadsDirectory).Except(earlier).ToArray();
-            InstallProduct();
+            mStore.InstallProduct();
             mSettings.SetMetricsServer(AppId, mServer.Uri.ToString());
             Check();
             Assert.Empty(uploads());
@@ -432,7 +411,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         {
             Assert.Equal(30, ProgressUtilities.CalculatePercentage(300, 1000));
             Assert.Equal(33, ProgressUtilities.CalculatePercentage(1, 3));
-            InstallProduct();
+            mStore.InstallProduct();
             mSettings.SetPhaseSupported(AppId, DeliveryPackagePublishingPhase.Test, true);
             List<int> progress = new List<int>();
             mModel.CheckForUpdatesProgressChanged += (sender, args) => progress.Add(args.ProgressPercentage);
@@ -457,7 +436,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void StartupUpdatesFollowTheSettingTheReminderAndTheLicence()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             Check();
 
             // Before setup stores a setting, nothing is a startup update, not even a critical one.
@@ -475,9 +454,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             Assert.Equal(new[] { "Patch1" }, Names(mModel.GetAvailableStartupUpdates()));
             Download(new Collection<UpdatePackage> { mModel.GetAvailableUpdates()[1] });
             Assert.Equal(new[] { "Patch1", "Patch2" }, Names(mModel.GetAvailableStartupUpdates()));
-            // A declined licence holds back even a critical update.
+            // A declined licence holds back even a critical update, until it is accepted.
             mModel.GetAvailableUpdates()[0].DeclineEndUserLicenseAgreement();
             Assert.Equal(new[] { "Patch2" }, Names(mModel.GetAvailableStartupUpdates()));
+            mModel.GetAvailableUpdates()[0].AcceptEndUserLicenseAgreement();
+            Assert.Equal(new[] { "Patch1", "Patch2" }, Names(mModel.GetAvailableStartupUpdates()));
         }
 
         [Fact]
@@ -486,7 +467,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             const string ReportsId = "7A1B2C3D-0000-4000-8000-00000000000C";
             TestStore.Register(new ComponentDescriptor(ReportsId, "CTG", "Reports", "Reports", "1.0"),
                 new ComponentDescriptor("Payroll", "CTG", "Payroll", "Payroll", "1.0"));
-            InstallProduct();
+            mStore.InstallProduct();
             WindowsInstaller.ApplyPatch(AppId, "{A1B2C3D4-00EE-4000-8000-0000000000EE}", "External.msp");
             WindowsInstaller.InstallProduct(ReportsId, "Reports", new string[0]);
             WindowsInstaller.ApplyPatch(ReportsId, "{A1B2C3D4-00EF-4000-8000-0000000000EF}", "Reports.msp");

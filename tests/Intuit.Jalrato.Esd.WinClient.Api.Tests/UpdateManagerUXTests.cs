@@ -74,9 +74,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         private UpdateDialog InstallSampleUpdates(Action<UpdateDialog> beforeInstall = null)
         {
             TestStore.Register();
-            string file = Path.Combine(mStore.Directory, "SampleApp.exe");
-            File.WriteAllText(file, "");
-            WindowsInstaller.InstallProduct(TestStore.ApplicationId, "Sample App", new[] { file });
+            mStore.InstallProduct();
 
             UpdateDialog dialog = new UpdateManagerUX(TestStore.ApplicationId).CreateUpdateDialog();
             dialog.Show();

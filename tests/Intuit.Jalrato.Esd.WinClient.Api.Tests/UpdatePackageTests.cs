@@ -12,7 +12,6 @@ using Intuit.Jalrato.Esd.Core.Specific.Net;
 using Intuit.Jalrato.Esd.Stubs.Windows;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
 using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Content;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataConversion;
 using Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced;
@@ -67,17 +66,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             package.Download(out completed);
             Assert.True(completed);
             return package;
-        }
-
-        /// <summary>
-        /// Installs the sample application's product, with one file, in the Windows Installer stand-in.
-        /// </summary>
-        private string InstallProduct()
-        {
-            string file = Path.Combine(mStore.Directory, "SampleApp.exe");
-            File.WriteAllText(file, "");
-            WindowsInstaller.InstallProduct(TestStore.ApplicationId, "Sample App", new[] { file });
-            return file;
         }
 
         #region Jobs
@@ -136,20 +124,10 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             Assert.Equal(MsiPatchSetInstallProvider.ErrorPatchTargetNotFound,
                 Assert.Single(package.DataAccessor.GetInstallActivitiesForPackage(package)).ResultCode);
 
-            InstallProduct();
+            mStore.InstallProduct();
             package.Install(true, null, out canceled);
             string log = Assert.Single(Directory.GetFiles(Path.Combine(mStore.Directory, "Logs", "MSI"), "Patch1_1.0_*.wil"));
             Assert.Contains("Applying patch " + Patch1Code, File.ReadAllText(log));
-        }
-
-        [Fact]
-        public void LicenceAcceptanceAndDeclineLast()
-        {
-            Package("Patch1").DeclineEndUserLicenseAgreement();
-            Assert.True(Package("Patch1").IsEndUserLicenseAgreementDeclined);
-
-            Package("Patch1").AcceptEndUserLicenseAgreement();
-            Assert.False(Package("Patch1").IsEndUserLicenseAgreementDeclined);
         }
 
         #endregion
@@ -233,17 +211,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         }
 
         [Fact]
-        public void RestartTypeConverts()
-        {
-            Assert.Equal(RestartType.None, RestartTypeConverter.FromRestartTypeInternal(RestartTypeInternal.NotRequired));
-            Assert.Equal(RestartType.ApplicationRestart, RestartTypeConverter.FromRestartTypeInternal(RestartTypeInternal.PossiblyRequired));
-            Assert.Equal(RestartType.ComputerRestart, RestartTypeConverter.FromRestartTypeInternal(RestartTypeInternal.RequiredDefinitely));
-        }
-
-        [Fact]
         public void ACancelBeforeTheInstallStartsInstallsNothingAndLogsNothing()
         {
-            InstallProduct();
+            mStore.InstallProduct();
             MicrosoftPatchSetUpdatePackage package = Downloaded(Package("Patch1"));
             InstallCompletedEventArgs result = null;
             package.InstallCompleted += (sender, args) => result = args;

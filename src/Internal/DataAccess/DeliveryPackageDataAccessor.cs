@@ -193,7 +193,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
             object[] parameters = new object[]
             {
                 "@ActivityType", type, "@ApplicationId", applicationId,
-                "@ChannelId", package == null ? null : package.DeliveryTarget.ChannelIdFromServer,
+                "@ChannelId", package == null ? null : package.Data.ChannelId,
                 "@PackageUniqueId", package == null ? null : package.UniqueId,
                 "@StartDateTime", startDateTime.ToUniversalTime(), "@EndDateTime", endDateTime.ToUniversalTime(),
                 "@ResultCode", resultCode, "@Message", message, "@Details", details

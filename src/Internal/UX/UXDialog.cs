@@ -49,8 +49,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.UX
             MinimizeBox = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
-            if (application.UXSettings != null)
-                ApplyUXSettings(application.UXSettings);
+            ApplyUXSettings(application.UXSettings);
 
             mContent.Dock = DockStyle.Fill;
             mContent.FlowDirection = FlowDirection.TopDown;

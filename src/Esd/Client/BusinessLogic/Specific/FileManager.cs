@@ -138,17 +138,24 @@ namespace Intuit.Jalrato.Esd.Client.BusinessLogic.Specific
         private static void Verify(ContentFileData file, Uri remote, string local)
         {
             long size = new FileInfo(local).Length;
-            string hash;
-            using (FileStream stream = File.OpenRead(local))
-            using (SHA256 sha256 = SHA256.Create())
-            {
-                hash = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "");
-            }
+            string hash = GetSha256(local);
             if (size != file.Size || !string.Equals(hash, file.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(local);
                 throw new DownloadException(string.Format("{0} gave {1} bytes with SHA-256 {2}; {3} bytes with {4} were expected.",
                     remote, size, hash, file.Size, file.Sha256), null, null, size, remote.ToString(), local);
+            }
+        }
+
+        /// <summary>
+        /// Gets a file's SHA-256 hash in hex.
+        /// </summary>
+        internal static string GetSha256(string path)
+        {
+            using (FileStream stream = File.OpenRead(path))
+            using (SHA256 sha256 = SHA256.Create())
+            {
+                return BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "");
             }
         }
     }

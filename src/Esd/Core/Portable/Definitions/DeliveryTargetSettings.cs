@@ -7,13 +7,6 @@ namespace Intuit.Jalrato.Esd.Core.Portable.Definitions
     public class DeliveryTargetSettings
     {
         /// <summary>
-        /// Creates empty settings (for serialization).
-        /// </summary>
-        public DeliveryTargetSettings()
-        {
-        }
-
-        /// <summary>
         /// Creates the settings of the target whose channel on the message server is given.
         /// </summary>
         /// <param name="channelIdFromServer">The target's channel, e.g. "CTG/SampleApp/1.0".</param>

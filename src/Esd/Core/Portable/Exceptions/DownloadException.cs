@@ -34,7 +34,3 @@ namespace Intuit.Jalrato.Esd.Core.Portable.Exceptions
         public string LocalName { get; }
     }
 }
-
-// Namespaces that Installer.cs imports and that hold no type.
-namespace Intuit.Jalrato.Esd.Core.Portable.Logging { }
-namespace Intuit.Jalrato.Esd.Core.Specific.Logging { }

@@ -6,8 +6,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Threading;
+using Intuit.Jalrato.Esd.Client.BusinessLogic.Specific;
 using Intuit.Jalrato.Esd.Core.Portable.Exceptions;
 using Intuit.Jalrato.Esd.Stubs.Windows;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
@@ -140,12 +140,7 @@ namespace Intuit.Jalrato.Esd.Core.Specific.Installation
 
         private static void VerifySha256(string file, string expectedHex)
         {
-            string hex;
-            using (var stream = File.OpenRead(file))
-            using (var sha256 = SHA256.Create())
-            {
-                hex = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "");
-            }
+            string hex = FileManager.GetSha256(file);
             if (!string.Equals(hex, expectedHex, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidSignatureException("The SHA-256 hash of " + file + " is " + hex + ", not " + expectedHex, file);
