@@ -170,11 +170,15 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             dataAccessor.SetLastCheckForUpdatesReminder(TestStore.ApplicationId, now);
             Assert.Equal(now, dataAccessor.GetLastCheckForUpdatesReminder(TestStore.ApplicationId));
 
-            // A component flagged as unregistered is reported as not registered.
+            // A component flagged as unregistered, or with no row, is reported as not registered.
             dataAccessor.UnregisterDeliveryTarget(TestStore.ApplicationId, "Reports");
             Assert.Throws<ComponentNotRegisteredException>(() => dataAccessor.GetLastServerCheck(TestStore.ApplicationId, "Reports"));
             Assert.Throws<ComponentNotRegisteredException>(() => dataAccessor.SetPhaseSupported(TestStore.ApplicationId, "Reports", DeliveryPackagePublishingPhase.Live, true));
             Assert.Throws<ComponentNotRegisteredException>(() => dataAccessor.IsPhaseSupported(TestStore.ApplicationId, "Other", DeliveryPackagePublishingPhase.Live));
+            Assert.Throws<ComponentNotRegisteredException>(() => dataAccessor.GetLastServerCheck(TestStore.ApplicationId, "Other"));
+            Assert.Throws<ComponentNotRegisteredException>(() => dataAccessor.SetLastServerCheck(TestStore.ApplicationId, "Other", now));
+            Assert.Throws<ComponentNotRegisteredException>(() => dataAccessor.SetPhaseSupported(TestStore.ApplicationId, "Other", DeliveryPackagePublishingPhase.Live, true));
+            Assert.Throws<ApplicationNotRegisteredException>(() => dataAccessor.SetPhaseSupported("{00000000-0000-0000-0000-000000000000}", DeliveryPackagePublishingPhase.Live, true));
             Assert.Throws<ApplicationNotRegisteredException>(() => dataAccessor.SetLastServerCheck("{00000000-0000-0000-0000-000000000000}", now));
         }
     }

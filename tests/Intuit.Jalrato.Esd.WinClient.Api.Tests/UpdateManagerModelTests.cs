@@ -312,11 +312,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
             Assert.True(install(60000).Cancelled);
             Assert.Equal(new[] { "Patch2" }, Names(mModel.GetAvailableUpdates()));
 
-            // The canceled package installs on the next call, paused until the pause is resumed.
-            install = StartInstall(updates);
-            Assert.Null(install(1000));
+            // Resumed after the cancel, the canceled package installs on the next call.
             mModel.ResumeInstallAsync();
-            Assert.Null(install(60000).Error);
+            Assert.Null(StartInstall(updates)(60000).Error);
             Assert.Empty(mModel.GetAvailableUpdates());
         }
 

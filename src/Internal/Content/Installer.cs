@@ -385,9 +385,12 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                     sw.Start();
                     var requires_restart = provider.Install(ownerHandle, out userCanceled);
                     sw.Stop();                    
-                    // Runs whenever Install returns, including after a user cancel. Only a thrown
-                    // exception keeps this run out of the average.
-                    UpdateAverageInstallRate(totalInstalledBytes, sw.Elapsed);
+                    // A canceled run installed only part of the content, so it stays out of the
+                    // average, as does a thrown exception.
+                    if (!userCanceled)
+                    {
+                        UpdateAverageInstallRate(totalInstalledBytes, sw.Elapsed);
+                    }
                     if (requires_restart)
                     {
                         requiredRestartType = RestartTypeInternal.RequiredDefinitely;

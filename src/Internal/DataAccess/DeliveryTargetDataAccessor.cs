@@ -850,6 +850,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                 // application's phase can still be set.
                 object deliveryTargetId = mPersistenceHelper.ExecuteScalar(command);
 
+                if (deliveryTargetId == null)
+                {
+                    throw new ApplicationNotRegisteredException(applicationId);
+                }
+
                 string phaseColumnName = phase.ToString() + "Phase";
 
                 command.CommandText =
@@ -895,6 +900,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                     " AND ApplicationId = " + SqlFormatter.FormatString(applicationId) + ";";
 
                 object deliveryTargetId = mPersistenceHelper.ExecuteScalar(command);
+
+                if (deliveryTargetId == null)
+                {
+                    throw new ComponentNotRegisteredException(applicationId, componentId);
+                }
 
                 string phaseColumnName = phase.ToString() + "Phase";
 
@@ -955,6 +965,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                     " AND ApplicationId = " + SqlFormatter.FormatString(applicationId) + ";";
 
                 object deliveryTargetId = mPersistenceHelper.ExecuteScalar(command);
+
+                if (deliveryTargetId == null)
+                {
+                    throw new ComponentNotRegisteredException(applicationId, componentId);
+                }
 
                 // Unregistered = 0 makes a flagged component produce no rows, which is reported as
                 // not registered.
@@ -1093,6 +1108,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                     " AND ApplicationId = " + SqlFormatter.FormatString(applicationId) + ";";
 
                 object deliveryTargetId = mPersistenceHelper.ExecuteScalar(command);
+
+                if (deliveryTargetId == null)
+                {
+                    throw new ComponentNotRegisteredException(applicationId, componentId);
+                }
 
                 command.CommandText =
                     "UPDATE DeliveryTarget SET LastServerCheck = " + SqlFormatter.FormatDateTime(lastServerCheck) +

@@ -1368,10 +1368,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
             };
             package.DownloadProgressChanged += progress;
 
-            package.DownloadCompleted += delegate( object sender, DeliveryPackageDownloadCompletedEventArgs args )
+            EventHandler<DeliveryPackageDownloadCompletedEventArgs> completion = delegate( object sender, DeliveryPackageDownloadCompletedEventArgs args )
             {
                 toReturn = args;
             };
+            package.DownloadCompleted += completion;
 
             try
             {
@@ -1405,8 +1406,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
             }
             finally
             {
-                // The handler posts to this operation only; a later one on the package adds its own.
+                // The handlers serve this operation only; a later one on the package adds its own.
                 package.DownloadProgressChanged -= progress;
+                package.DownloadCompleted -= completion;
             }
 
             return toReturn;
@@ -2681,10 +2683,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 			};
 			installer.ProgressChanged += progress;
 
-			installer.InstallCompleted += delegate( object sender, InstallCompletedEventArgs args )
+			EventHandler<InstallCompletedEventArgs> completion = delegate( object sender, InstallCompletedEventArgs args )
 			{
 				toReturn = args;
 			};
+			installer.InstallCompleted += completion;
 
 			try
 			{
@@ -2701,6 +2704,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
                     if (mPauseCurrentAction.WaitOne(0, true))
                     {
                         installer.PauseAsync();
+                    }
+                    else
+                    {
+                        // A pause that the package kept from a canceled install is lifted too.
+                        installer.ResumeAsync();
                     }
                 }
 
@@ -2739,8 +2747,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 			}
 			finally
 			{
-				// The handler posts to this operation only; a later one on the package adds its own.
+				// The handlers serve this operation only; a later one on the package adds its own.
 				installer.ProgressChanged -= progress;
+				installer.InstallCompleted -= completion;
 			}
 
 			return toReturn;
