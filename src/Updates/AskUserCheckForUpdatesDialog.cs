@@ -1,10 +1,7 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
-using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
 
 namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
@@ -15,8 +12,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
     /// </summary>
     public class AskUserCheckForUpdatesDialog : UXDialog
     {
-        private static ApiLogger mLog = ApiLogger.GetInstance(MethodBase.GetCurrentMethod().DeclaringType);
-
         #region Constructors
 
         private AskUserCheckForUpdatesDialog(string applicationId)
@@ -34,21 +29,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
         /// <param name="applicationId">The unique identifier of the application.</param>
         public static AskUserCheckForUpdatesDialog CreateInstance(string applicationId)
         {
-            try
-            {
-                mLog.Method(MethodBase.GetCurrentMethod(), applicationId);
-
-                return new AskUserCheckForUpdatesDialog(applicationId);
-            }
-            catch (Exception ex)
-            {
-                mLog.Error(ex);
-
-                if (!(ex is BaseException))
-                    throw new GeneralException(ex.Message, ex);
-                else
-                    throw;
-            }
+            return new AskUserCheckForUpdatesDialog(applicationId);
         }
 
         #endregion

@@ -1,8 +1,5 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
-using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
 using Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced;
 
@@ -14,8 +11,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
     /// </summary>
     public class RecentUpdateActivitiesDialog : UXDialog
     {
-        private static ApiLogger mLog = ApiLogger.GetInstance(MethodBase.GetCurrentMethod().DeclaringType);
-
         private UpdateManagerModel mModel;
 
         #region Constructors
@@ -35,21 +30,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
         /// <param name="applicationId">The unique identifier of the application.</param>
         public static RecentUpdateActivitiesDialog CreateInstance(string applicationId)
         {
-            try
-            {
-                mLog.Method(MethodBase.GetCurrentMethod(), applicationId);
-
-                return new RecentUpdateActivitiesDialog(applicationId);
-            }
-            catch (Exception ex)
-            {
-                mLog.Error(ex);
-
-                if (!(ex is BaseException))
-                    throw new GeneralException(ex.Message, ex);
-                else
-                    throw;
-            }
+            return new RecentUpdateActivitiesDialog(applicationId);
         }
 
         #endregion

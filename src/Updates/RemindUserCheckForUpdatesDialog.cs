@@ -1,10 +1,7 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
-using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
 
 namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
@@ -16,8 +13,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
     /// </summary>
     public class RemindUserCheckForUpdatesDialog : UXDialog
     {
-        private static ApiLogger mLog = ApiLogger.GetInstance(MethodBase.GetCurrentMethod().DeclaringType);
-
         private DeliveryTargetDataAccessor mDataAccessor;
 
         #region Constructors
@@ -42,21 +37,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
         /// <param name="applicationId">The unique identifier of the application.</param>
         public static RemindUserCheckForUpdatesDialog CreateInstance(string applicationId)
         {
-            try
-            {
-                mLog.Method(MethodBase.GetCurrentMethod(), applicationId);
-
-                return new RemindUserCheckForUpdatesDialog(applicationId);
-            }
-            catch (Exception ex)
-            {
-                mLog.Error(ex);
-
-                if (!(ex is BaseException))
-                    throw new GeneralException(ex.Message, ex);
-                else
-                    throw;
-            }
+            return new RemindUserCheckForUpdatesDialog(applicationId);
         }
 
         #endregion

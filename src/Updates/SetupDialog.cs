@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Windows.Forms;
 using Intuit.Jalrato.Esd.WinClient.Api.Configuration;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
-using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
 
 namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
@@ -18,8 +15,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
     /// </summary>
     public class SetupDialog : UXDialog
     {
-        private static ApiLogger mLog = ApiLogger.GetInstance(MethodBase.GetCurrentMethod().DeclaringType);
-
         private List<RadioButton> mSettings = new List<RadioButton>();
 
         #region Constructors
@@ -53,21 +48,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
         /// <param name="applicationId">The unique identifier of the application.</param>
         public static SetupDialog CreateInstance(string applicationId)
         {
-            try
-            {
-                mLog.Method(MethodBase.GetCurrentMethod(), applicationId);
-
-                return new SetupDialog(applicationId);
-            }
-            catch (Exception ex)
-            {
-                mLog.Error(ex);
-
-                if (!(ex is BaseException))
-                    throw new GeneralException(ex.Message, ex);
-                else
-                    throw;
-            }
+            return new SetupDialog(applicationId);
         }
 
         #endregion

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
-using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
 using Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced;
 
@@ -20,8 +17,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
     /// </summary>
     public class UpdateDialog : UXDialog
     {
-        private static ApiLogger mLog = ApiLogger.GetInstance(MethodBase.GetCurrentMethod().DeclaringType);
-
         private UpdateManagerModel mModel;
         private Label mStatus;
         private ProgressBar mProgress;
@@ -79,21 +74,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
         /// <param name="excludeApplication">True to leave out the updates of the application itself.</param>
         public static UpdateDialog CreateInstance(string applicationId, StringCollection componentIds, bool excludeApplication)
         {
-            try
-            {
-                mLog.Method(MethodBase.GetCurrentMethod(), applicationId, componentIds, excludeApplication);
-
-                return new UpdateDialog(applicationId, componentIds, excludeApplication);
-            }
-            catch (Exception ex)
-            {
-                mLog.Error(ex);
-
-                if (!(ex is BaseException))
-                    throw new GeneralException(ex.Message, ex);
-                else
-                    throw;
-            }
+            return new UpdateDialog(applicationId, componentIds, excludeApplication);
         }
 
         #endregion

@@ -1,8 +1,5 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
-using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
 using Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced;
 
@@ -14,8 +11,6 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
     /// </summary>
     public class ViewUpdateHistoryDialog : UXDialog
     {
-        private static ApiLogger mLog = ApiLogger.GetInstance(MethodBase.GetCurrentMethod().DeclaringType);
-
         #region Constructors
 
         private ViewUpdateHistoryDialog(string applicationId)
@@ -35,21 +30,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates
         /// <param name="applicationId">The unique identifier of the application.</param>
         public static ViewUpdateHistoryDialog CreateInstance(string applicationId)
         {
-            try
-            {
-                mLog.Method(MethodBase.GetCurrentMethod(), applicationId);
-
-                return new ViewUpdateHistoryDialog(applicationId);
-            }
-            catch (Exception ex)
-            {
-                mLog.Error(ex);
-
-                if (!(ex is BaseException))
-                    throw new GeneralException(ex.Message, ex);
-                else
-                    throw;
-            }
+            return new ViewUpdateHistoryDialog(applicationId);
         }
 
         #endregion
