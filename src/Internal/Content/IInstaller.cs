@@ -7,6 +7,3 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
     {
     }
 }
-
-// A namespace that UpdatePackage.cs imports and that holds no type.
-namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.ComponentModel { }

@@ -17,11 +17,8 @@ using Intuit.Jalrato.Esd.Client.DataAccess;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
 using Intuit.Jalrato.Esd.Core.Portable.Definitions;
 using Intuit.Jalrato.Esd.Core.Portable.Exceptions;
-using Intuit.Jalrato.Esd.Core.Portable.Logging;
 using Intuit.Jalrato.Esd.Core.Specific.Installation;
 using Intuit.Jalrato.Esd.Core.Specific.Utilities;
-
-using Intuit.Jalrato.Esd.Core.Specific.Logging;
 
 using Intuit.Jalrato.Esd.WinClient.Api.Configuration;
 using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
@@ -31,7 +28,6 @@ using Intuit.Jalrato.Esd.Core.Specific.RestartManager;
 using Intuit.Jalrato.Map.Features.Reporter;
 
 using IO = System.IO;
-using Logger = Intuit.Jalrato.Esd.Core.Portable.Logging;
 
 
 

@@ -79,7 +79,3 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging
         }
     }
 }
-
-// Namespaces that Installer.cs imports and that hold no type.
-namespace Intuit.Jalrato.Esd.Core.Portable.Logging { }
-namespace Intuit.Jalrato.Esd.Core.Specific.Logging { }

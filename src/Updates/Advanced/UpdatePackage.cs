@@ -3,7 +3,6 @@ using Intuit.Jalrato.Esd.Core;
 using Intuit.Jalrato.Esd.Core.Portable.Definitions;
 using Intuit.Jalrato.Esd.Client.Common.Utilities;
 using Intuit.Jalrato.Esd.WinClient.Api.Exceptions;
-using Intuit.Jalrato.Esd.WinClient.Api.Internal.ComponentModel;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.Content;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.Logging;
 using System.ComponentModel;
