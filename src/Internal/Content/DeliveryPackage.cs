@@ -197,9 +197,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                 {
                     // Only a download is started through UpdateManagerModel.DownloadUpdatesAsync,
                     // the host's call.
-                    DownloadException download = ex as DownloadException;
-                    DataAccessor.LogDownloadActivity(this, startTime, DateTime.Now, download?.ErrorCode, ex, ex.Message, ex.StackTrace,
-                        download == null ? 0 : download.BytesTransferred, download?.RemoteName, download?.LocalName,
+                    DownloadException downloadException = ex as DownloadException;
+                    DataAccessor.LogDownloadActivity(this, startTime, DateTime.Now, downloadException?.ErrorCode, ex, ex.Message, ex.StackTrace,
+                        downloadException == null ? 0 : downloadException.BytesTransferred, downloadException?.RemoteName, downloadException?.LocalName,
                         true, ConfigurationManager.GetSettings(mApplicationId).IsMetricsSender);
                 }
                 catch (Exception logError)

@@ -45,10 +45,10 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
         /// Fixed install rates used for the CTG and POS domains before any install rate has been
         /// recorded.
         /// </summary>
-        private const string CTGDownloadRate = "CTG";
-        private const int CTGDownloadRateInBytesPerSec = 36 * 1000;
-        private const string POSDownloadRate = "POS";
-        private const int POSDownloadRateInBytesPerSec = 100 * 1000;
+        private const string CTGDomain = "CTG";
+        private const int CTGInstallRateInBytesPerSec = 36 * 1000;
+        private const string POSDomain = "POS";
+        private const int POSInstallRateInBytesPerSec = 100 * 1000;
 
         #region Calculates
         public abstract TimeSpan? CalculateTimeEstimate();
@@ -82,13 +82,13 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
             {
                 // Release notes go under the "N" subdirectory and licence texts under "E". The
                 // ReleaseNotes property reads from the same "N" location.
-                string locale = GetLocalizedSubdirectory("N", note.Locale);
-                groups.Add(new FileGroup(locale, note.FileContent));
+                string directory = GetLocalizedSubdirectory("N", note.Locale);
+                groups.Add(new FileGroup(directory, note.FileContent));
             }
             foreach (LocalizedEndUserLicenseAgreement eula in InstallerInfo.EndUserLicenseAgreement)
             {
-                string locale = GetLocalizedSubdirectory("E", eula.Locale);
-                groups.Add(new FileGroup(locale, eula.FileContent));
+                string directory = GetLocalizedSubdirectory("E", eula.Locale);
+                groups.Add(new FileGroup(directory, eula.FileContent));
             }
             var fileManager = new FileManager(ApplicationId, groups);
             fileManager.DownloadProgressChanged += (sender, args) => OnDownloadPreInstallationFilesChangedEvent(args.ProgressPercentage, args.EstimatedTimeRemaining);
@@ -159,10 +159,10 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                 try
                 {
                     // If user wants other content, use old approach through Work Manager
-                    var ed = ApplicationDescriptor.GetExistingPersistentStoreDirectory(ApplicationId);
+                    var persistentStoreDirectory = ApplicationDescriptor.GetExistingPersistentStoreDirectory(ApplicationId);
                     // Runs when the HTTP path was skipped or threw, and overwrites userCanceled.
                     // Its failures are logged and rethrown to the caller.
-                    fileManager.DownloadContentInForeground(ed, DetermineDemoteOnCancel(), out userCanceled);
+                    fileManager.DownloadContentInForeground(persistentStoreDirectory, DetermineDemoteOnCancel(), out userCanceled);
                 }
                 catch (Exception ex)
                 {
@@ -187,13 +187,13 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
         /// Determines whether the installed content requires a computer restart.
         /// </summary>
         /// <returns>
-        /// The 'RequiresComputerRestart' value defined in the Installer Info document, or RequiresComputerRestart.Maybe.
+        /// The 'RequiresComputerRestart' value defined in the Installer Info document.
         /// </returns>
         public virtual RequiresComputerRestart DetermineRequiresComputerRestart
         {
             get
             {
-                return (this as IInstallerInfo)?.RequiresComputerRestart ?? RequiresComputerRestart.Maybe;
+                return RequiresComputerRestart;
             }
         }
 
@@ -222,11 +222,11 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
             double bytesPerSecond = 0;
             switch (domain)
             {
-                case CTGDownloadRate:
-                    bytesPerSecond = CTGDownloadRateInBytesPerSec;
+                case CTGDomain:
+                    bytesPerSecond = CTGInstallRateInBytesPerSec;
                     break;
-                case POSDownloadRate:
-                    bytesPerSecond = POSDownloadRateInBytesPerSec;
+                case POSDomain:
+                    bytesPerSecond = POSInstallRateInBytesPerSec;
                     break;
                 default:
                     // Any domain other than CTG or POS falls back to the stored install rate.
@@ -379,7 +379,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                     long totalInstalledBytes = this.InstallableContentSizeInBytes;
                     var sw = new Stopwatch();
                     sw.Start();
-                    var requires_restart = provider.Install(ownerHandle, out userCanceled);
+                    var requiresRestart = provider.Install(ownerHandle, out userCanceled);
                     sw.Stop();                    
                     // A canceled run installed only part of the content, so it stays out of the
                     // average, as does a thrown exception.
@@ -387,7 +387,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                     {
                         UpdateAverageInstallRate(totalInstalledBytes, sw.Elapsed);
                     }
-                    if (requires_restart)
+                    if (requiresRestart)
                     {
                         requiredRestartType = RestartTypeInternal.RequiredDefinitely;
                     }
@@ -585,9 +585,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                 return null;
             }
             Updates.Advanced.ActivityBase result = activityList[0];
-            for (Int32 count = 1; count < activityList.Count; count++)
+            for (Int32 index = 1; index < activityList.Count; index++)
             {
-                Updates.Advanced.ActivityBase activity = activityList[count];
+                Updates.Advanced.ActivityBase activity = activityList[index];
                 // The latest activity is chosen by EndDateTime. On a tie the one listed first is
                 // kept.
                 if (activity.EndDateTime > result.EndDateTime)
@@ -605,15 +605,15 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
             
             //use the MSI sub dir for the verbose logs of installs so we can keep these log files separate.
             string logDir = Path.Combine(verboseLogDirectory, "MSI");
-            string fileFormatString = "yyyyMMddHHmmss";
+            string timestampFormat = "yyyyMMddHHmmss";
             var currentTime = DateTime.Now;
             // Invariant culture keeps the timestamp digits and layout the same in every user
             // locale.
-            string dateFormat = currentTime.ToString(fileFormatString, CultureInfo.InvariantCulture);
+            string timestamp = currentTime.ToString(timestampFormat, CultureInfo.InvariantCulture);
             
             // The name follows InternalName_Major.Minor_yyyyMMddHHmmss.wil. With one-second
             // resolution, two installs of the same package in the same second share one file name.
-            string logFile = this.InternalName + "_" + this.MajorVersion + "." + this.MinorVersion + "_" + dateFormat + ".wil";
+            string logFile = this.InternalName + "_" + this.MajorVersion + "." + this.MinorVersion + "_" + timestamp + ".wil";
 
             string verboseLogFile = Path.Combine(logDir, logFile); //The application name was left off because it seemed redundant.         
             var dirName = Path.GetDirectoryName(verboseLogFile);
@@ -870,8 +870,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.Content
                         return null;
                     }
                     LocalizedReleaseNotes releaseNotes = GetLocalizedReleaseNotes(mInstallerInfo.ReleaseNotes);
-                    string locale = GetLocalizedSubdirectory("N", releaseNotes.Locale);
-                    string path = Combine(locale, releaseNotes.MainFile);
+                    string directory = GetLocalizedSubdirectory("N", releaseNotes.Locale);
+                    string path = Combine(directory, releaseNotes.MainFile);
                     // Returns null until the notes have been downloaded into the "N" subdirectory.
                     return IO.File.Exists(path) ? GetReleaseNotesUri(path) : null;
                 }
