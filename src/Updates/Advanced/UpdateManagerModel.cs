@@ -188,8 +188,8 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 		/// <param name="applicationId">The ID of the application.</param>
 		/// <param name="componentIds">The IDs of the specific components or <c>null</c> if
 		/// updates are requested for the entire application and all its components.</param>
-		/// <paramref name="excludeApplication">True to exclude updates for the 
-		/// application or false to all include updates for the application.</paramref>
+		/// <param name="excludeApplication">True to exclude updates for the 
+		/// application or false to all include updates for the application.</param>
 		/// <exception cref="ArgumentNullException">applicationId is <c>null</c>.</exception>
 		/// <exception cref="ArgumentException">applicationId is empty.</exception>
 		/// <exception cref="ApplicationNotRegisteredException">The specified application is not registered.</exception>
@@ -248,7 +248,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 		/// Gets or sets the object used to create instances of the HttpClientBase class.
 		/// </summary>
 		/// <value>
-		/// An object that inherits IHttpClientBaseFactory.
+		/// An object that inherits IHttpClientFactory.
 		/// </value>
 		/// <remarks>
 		/// This property uses dependency injection to enable unit tests for classes that create
@@ -690,22 +690,22 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
                             continue;
                         }
 
-                        File.WriteAllBytes(fullname, helpFileEncoding.GetBytes(helpFileText.ToString()));
+                        File.WriteAllBytes(fullname, helpFileEncoding.GetBytes(helpFileText));
                     }
                     else
                     {
-                        FileStream fos = new FileStream(fullname, FileMode.Create, FileAccess.Write);
+                        FileStream fileStream = new FileStream(fullname, FileMode.Create, FileAccess.Write);
                         try
                         {
                             while ((size = zipStream.Read(data, 0, bufferSize)) > 0)
                             {
-                                fos.Write(data, 0, size);
+                                fileStream.Write(data, 0, size);
                             }
                         }
                         finally
                         {
-                            if (fos != null)
-                                fos.Dispose();
+                            if (fileStream != null)
+                                fileStream.Dispose();
                         }
                     }
                 }
@@ -1362,9 +1362,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
                 // The package's percentage is scaled to this package's share of the overall bar.
                 // For example, a segment of 40 at 50 percent adds 20 to overallProgress.
                 int currentProgress = (int)(progressSegment * (args.ProgressPercentage * 0.01));
-                DownloadUpdatesProgressChangedEventArgs de =  new DownloadUpdatesProgressChangedEventArgs(
+                DownloadUpdatesProgressChangedEventArgs progressArgs =  new DownloadUpdatesProgressChangedEventArgs(
                     currentProgress + overallProgress, args.EstimatedTimeRemaining);
-                asyncOp.Post(OnDownloadUpdatesProgressChangedEvent, de);
+                asyncOp.Post(OnDownloadUpdatesProgressChangedEvent, progressArgs);
             };
             package.DownloadProgressChanged += progress;
 
@@ -2677,9 +2677,9 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 				// This is the same segment scaling as in download progress. For example, a segment
 				// of 33 at 60 percent adds 19 after truncation.
 				int currentProgress = (int)(progressSegment * (args.ProgressPercentage * 0.01));
-				InstallUpdatesProgressChangedEventArgs ie = new InstallUpdatesProgressChangedEventArgs( 
+				InstallUpdatesProgressChangedEventArgs progressArgs = new InstallUpdatesProgressChangedEventArgs( 
 					currentProgress + overallProgress, null, args.WaitingForInstallerService );
-				asyncOp.Post( OnInstallUpdatesProgressChangedEvent, ie );
+				asyncOp.Post( OnInstallUpdatesProgressChangedEvent, progressArgs );
 			};
 			installer.ProgressChanged += progress;
 
@@ -2839,10 +2839,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 			{
                 list.Add( installActivity );
 			}
-			ReadOnlyCollection<UpdateActivity> updateActivity =
-				new ReadOnlyCollection<UpdateActivity>(list);
-
-			return updateActivity;
+			return new ReadOnlyCollection<UpdateActivity>(list);
 		}
 
 		#endregion // Private methods
@@ -2985,7 +2982,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced
 		private delegate void GenericEventHandler();
 		private delegate void CheckForUpdatesDelegate(AsyncOperation asyncOp, bool userSolicited);
 		private delegate void DownloadUpdatesDelegate(Collection<UpdatePackage> packages, AsyncOperation asyncOp);
-		private delegate void InstallUpdatesDelegate(Collection<UpdatePackage> packages, IWin32Window IWin32Window, AsyncOperation asyncOp);
+		private delegate void InstallUpdatesDelegate(Collection<UpdatePackage> packages, IWin32Window ownerWindow, AsyncOperation asyncOp);
 		#endregion // private delegates
 	}
 }
