@@ -179,14 +179,14 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                 // This is the numeric Id of the new Application row, not the string ApplicationId.
                 // UXSettings and ReporterSettings key on this number.
-                object applicationId = mPersistenceHelper.ExecuteScalar(command);
+                object applicationRecordId = mPersistenceHelper.ExecuteScalar(command);
 
                 // Create UX settings row
 
                 command.CommandText =
                     "INSERT INTO UXSettings" +
                         " (ApplicationId)" +
-                    " VALUES (" + applicationId.ToString() + ");";
+                    " VALUES (" + applicationRecordId.ToString() + ");";
 
                 mPersistenceHelper.ExecuteNonQuery(command);
 
@@ -195,7 +195,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                 command.CommandText =
                     "INSERT INTO ReporterSettings" +
                         " (ApplicationId)" +
-                    " VALUES (" + applicationId.ToString() + ");";
+                    " VALUES (" + applicationRecordId.ToString() + ");";
 
                 mPersistenceHelper.ExecuteNonQuery(command);
 
@@ -1336,7 +1336,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
             // This assumes the application row exists; with no row the list is empty and indexing
             // it throws.
-            Object[] objects = (Object[])results[0];
+            Object[] objects = results[0];
 
             // A NULL TimeOfDay means no schedule has been stored, and null is returned. The
             // weekday columns are read only when a time exists.
@@ -1684,15 +1684,15 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
             ParamValidator.CheckIsNotNullOrEmptyString(applicationId, "applicationId");
             ParamValidator.CheckIsNotNull(settings, "settings");
 
-            string dpdDestination = null;
-            string dpdAlternateDestination = null;
+            string diagnosticsDestination = null;
+            string diagnosticsAlternateDestination = null;
 
             // With no diagnostics settings, both diagnostics destination columns are written as
             // NULL. GetReporterSettings then returns a null DiagnosticsReporterSettings.
             if (settings.DiagnosticsReporterSettings != null)
             {
-                dpdDestination = settings.DiagnosticsReporterSettings.Destination;
-                dpdAlternateDestination = settings.DiagnosticsReporterSettings.AlternateDestination;
+                diagnosticsDestination = settings.DiagnosticsReporterSettings.Destination;
+                diagnosticsAlternateDestination = settings.DiagnosticsReporterSettings.AlternateDestination;
             }
 
             using (DbConnection connection = mPersistenceHelper.OpenConnection())
@@ -1705,17 +1705,17 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                 // ReporterSettings is keyed by the numeric Application.Id, so the string ID is
                 // translated to it first.
-                object applicationSettingsId = mPersistenceHelper.ExecuteScalar(command);
+                object applicationRecordId = mPersistenceHelper.ExecuteScalar(command);
 
                 command.CommandText =
                     "UPDATE ReporterSettings" +
                     " SET ProblemReporterDestination = " + SqlFormatter.FormatString(settings.ProblemReporterSettings.Destination) + "," +
                     " ProblemReporterAlternateDestination = " + SqlFormatter.FormatString(settings.ProblemReporterSettings.AlternateDestination) + "," +
-                    " DiagnosticsReporterDestination = " + SqlFormatter.FormatString(dpdDestination) + "," +
-                    " DiagnosticsReporterAlternateDestination = " + SqlFormatter.FormatString(dpdAlternateDestination) + "," +
+                    " DiagnosticsReporterDestination = " + SqlFormatter.FormatString(diagnosticsDestination) + "," +
+                    " DiagnosticsReporterAlternateDestination = " + SqlFormatter.FormatString(diagnosticsAlternateDestination) + "," +
                     " ProductName = " + SqlFormatter.FormatString(settings.ProductName) + "," +
                     " Version = " + SqlFormatter.FormatString(settings.Version) +
-                    " WHERE ApplicationId = " + applicationSettingsId.ToString() + ";";
+                    " WHERE ApplicationId = " + applicationRecordId.ToString() + ";";
 
                 mPersistenceHelper.ExecuteNonQuery(command);
             }
@@ -1754,7 +1754,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                 // UXSettings is keyed by the numeric Application.Id, not by the string
                 // ApplicationId.
-                object uxSettingsId = mPersistenceHelper.ExecuteScalar(command);
+                object applicationRecordId = mPersistenceHelper.ExecuteScalar(command);
 
                 // Nullable enums and numbers are written as SQL NULL when they have no value. The
                 // font size uses invariant culture so the decimal separator is always "."; for
@@ -1780,7 +1780,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                     " SupportedAutomaticUpdateSettings = " + SqlFormatter.FormatString(ConvertAutomaticUpdateSettingArrayToString(settings.SupportedAutomaticUpdateSettings)) + "," +
                     " HighlightColor = " + SqlFormatter.FormatString(settings.HighlightColor) + "," +
                     " MaxDaysBetweenServerChecks = " + SqlFormatter.FormatNullableInt(settings.MaxDaysBetweenServerChecks) +
-                    " WHERE ApplicationId = " + uxSettingsId.ToString() + ";";
+                    " WHERE ApplicationId = " + applicationRecordId.ToString() + ";";
 
                 mPersistenceHelper.ExecuteNonQuery(command);
             }
@@ -1884,7 +1884,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                     "SELECT Id FROM Application" +
                     " WHERE ApplicationId = " + SqlFormatter.FormatString(applicationId) + ";";
 
-                object uxSettingsId = mPersistenceHelper.ExecuteScalar(command);
+                object applicationRecordId = mPersistenceHelper.ExecuteScalar(command);
 
                 command.CommandText =
                     "SELECT AppIconLocation, BackgroundColor, BackgroundImageLocation, BackgroundImageLayout," +
@@ -1892,7 +1892,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                     " RecommendedAutomaticUpdateSetting, UpdateWebsiteUri, UpdatesByMailSupported, PrivacyStatementUri," +
                     " CustomerSupportWebsiteUri, CustomerSupportPhoneNumber, UpdatesByMailPhoneNumber," +
                     " SupportedAutomaticUpdateSettings, HighlightColor, MaxDaysBetweenServerChecks" +
-                    " FROM UXSettings WHERE ApplicationId = " + uxSettingsId.ToString() + ";";
+                    " FROM UXSettings WHERE ApplicationId = " + applicationRecordId.ToString() + ";";
 
                 results = mPersistenceHelper.ExecuteReader(command);
             }
@@ -2059,16 +2059,16 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
 
                 // This is the numeric Application.Id, which is the key of the ReporterSettings
                 // row.
-                object applicationSettingsId = mPersistenceHelper.ExecuteScalar(command);
+                object applicationRecordId = mPersistenceHelper.ExecuteScalar(command);
 
                 command.CommandText =
                     "SELECT ProblemReporterDestination, ProblemReporterAlternateDestination, DiagnosticsReporterDestination, DiagnosticsReporterAlternateDestination, ProductName, Version" +
-                    " FROM ReporterSettings WHERE ApplicationId = " + applicationSettingsId.ToString() + ";";
+                    " FROM ReporterSettings WHERE ApplicationId = " + applicationRecordId.ToString() + ";";
 
                 List<Object[]> results = mPersistenceHelper.ExecuteReader(command);
 
                 const int PROBLEM_REPORTER_DESTINATION_INDEX = 0;
-                const int PROBLEM_REPORTER_ALT_DESTINATION_ALTERNATE_DESTINATION_INDEX = 1;
+                const int PROBLEM_REPORTER_ALTERNATE_DESTINATION_INDEX = 1;
                 const int DIAGNOSTICS_REPORTER_DESTINATION_INDEX = 2;
                 const int DIAGNOSTICS_REPORTER_ALTERNATE_DESTINATION_INDEX = 3;
                 const int PRODUCT_NAME_INDEX = 4;
@@ -2078,31 +2078,28 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Internal.DataAccess
                 // empty list throws.
                 Object[] reporterSettings = results[0];
 
-                ProblemReporterSettingsDescriptor prSettings =
+                ProblemReporterSettingsDescriptor problemReporterSettings =
                     new ProblemReporterSettingsDescriptor(
                         (string)reporterSettings[PROBLEM_REPORTER_DESTINATION_INDEX],
-                        (string)reporterSettings[PROBLEM_REPORTER_ALT_DESTINATION_ALTERNATE_DESTINATION_INDEX]);
+                        (string)reporterSettings[PROBLEM_REPORTER_ALTERNATE_DESTINATION_INDEX]);
 
-                DiagnosticsReporterSettingsDescriptor dpdSettings = null;
+                DiagnosticsReporterSettingsDescriptor diagnosticsReporterSettings = null;
 
                 // A diagnostics descriptor is built only when its main destination is set. This
                 // mirrors SetReporterSettings writing NULL when there are no diagnostics settings.
                 if (reporterSettings[DIAGNOSTICS_REPORTER_DESTINATION_INDEX] != null)
                 {
-                    dpdSettings =
+                    diagnosticsReporterSettings =
                         new DiagnosticsReporterSettingsDescriptor(
                             (string)reporterSettings[DIAGNOSTICS_REPORTER_DESTINATION_INDEX],
                             (string)reporterSettings[DIAGNOSTICS_REPORTER_ALTERNATE_DESTINATION_INDEX]);
                 }
 
-                ReporterSettingsDescriptor proxy =
-                    new ReporterSettingsDescriptor(
-                        prSettings,
-                        dpdSettings,
+                return new ReporterSettingsDescriptor(
+                        problemReporterSettings,
+                        diagnosticsReporterSettings,
                         (string)reporterSettings[PRODUCT_NAME_INDEX],
                         (string)reporterSettings[VERSION_INDEX]);
-
-                return proxy;
             }
         }
         #endregion
