@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Forms;
 using Intuit.Jalrato.Esd.WinClient.Api.Internal.UX;
 using Intuit.Jalrato.Esd.WinClient.Api.Updates.Advanced;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
 using Intuit.Jalrato.Esd.Stubs.Windows;
-using Intuit.Jalrato.Esd.WinClient.Api;
 using Intuit.Jalrato.Esd.WinClient.Api.Configuration;
 using Intuit.Jalrato.Esd.WinClient.Api.Content;
 using MySqlConnector;

@@ -94,7 +94,7 @@ namespace Intuit.Jalrato.Esd.WinClient.Api.Tests
         [Fact]
         public void StaticConstructorTrustsHostAndUpdaterOnlyWhenEnhancedSecurityIsOn()
         {
-            System.IO.Directory.CreateDirectory(mStore.Directory);
+            Directory.CreateDirectory(mStore.Directory);
             System.Reflection.ConstructorInfo staticConstructor = typeof(UpdateManagerUX).TypeInitializer;
             staticConstructor.Invoke(null, null);
             Assert.Empty(InternetExplorerSecurity.GetTrustedExecutables());

@@ -1,4 +1,3 @@
-using System;
 using System.Data.Common;
 using Intuit.Jalrato.Esd.Client.Common.Utilities;
 using Intuit.Jalrato.Esd.Client.DataAccess.Portable;
